@@ -1,0 +1,659 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using CommonLib;
+using CommonLib.Control;
+using CommonLib.Config;
+using CommonLib.Def;
+using CommonLib.Units;
+using CommonUtil;
+using MSLib;
+using MSLib.Control;
+using PipLibrary;
+using CommonLib.IManager;
+namespace DllStrgSystemMan
+{
+	public partial class StrgSystemMan : CommonLib.IManager.BaseMan
+	{
+		/// <summary>
+		/// Answers a bookmark query from the request's first item. An overlap track ID of -1 sends
+		/// the query on to the storage manager; any other value is answered from the local object
+		/// center.
+		/// </summary>
+		protected int Req_SelectBookmark(CommonLib.RequestObj ReqObj)
+		{
+			// A missing first item makes this index throw. A null item reaches the -1 return.
+			CommonLib.Units.BookmarkQuery bookmarkQuery = (CommonLib.Units.BookmarkQuery)ReqObj.m_lstData[0];
+			if (bookmarkQuery == null)
+			{
+				return -1;
+			}
+			if (bookmarkQuery.m_nOverlapTrackID == -1)
+			{
+				ReqObj.m_nCommand = CommonLib.REQ_TYPE.SELECT;
+				ReqObj.m_nSubCommand = CommonLib.SUB_REQ_TYPE.BOOKMARK;
+				// Forwarded requests in this file all carry m_nParam 128. The storage side reads
+				// it; nothing here does.
+				ReqObj.m_nParam = 128;
+				return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			}
+			this.m_ObjCenter.SelectBookmark(ReqObj);
+			return base.OnResponseEx(ReqObj);
+		}
+		/// <summary>
+		/// Takes a pair of camera units, the first at index 0 and the second at index 1. It builds
+		/// one bookmark per camera holding its UID and its OID as a string. The pair is applied
+		/// only when both units are cameras. The method always returns 0, whether or not anything
+		/// is applied.
+		/// </summary>
+		protected int Req_UpdateBookmarkCameraOID(CommonLib.RequestObj ResObj)
+		{
+			if (ResObj != null)
+			{
+				CommonLib.Units.Unit unit = (CommonLib.Units.Unit)ResObj.m_lstData[0];
+				CommonLib.Units.Unit unit2 = (CommonLib.Units.Unit)ResObj.m_lstData[1];
+				// The new request is built before the type check, so an unmatched pair creates it
+				// and drops it.
+				CommonLib.RequestObj requestObj = new CommonLib.RequestObj();
+				if (unit != null && unit.m_nType == CommonLib.UNIT_TYPE.CAMERA && unit2 != null && unit2.m_nType == CommonLib.UNIT_TYPE.CAMERA)
+				{
+					requestObj.m_lstData.Clear();
+					CommonLib.Units.Bookmark bookmark = new CommonLib.Units.Bookmark();
+					CommonLib.Units.Camera camera = (CommonLib.Units.Camera)unit;
+					if (camera != null)
+					{
+						bookmark.m_nCameraUID = camera.m_nUID;
+						CommonLib.Control.NVRUtil.ConvertbyteOIDTostrOID(ref bookmark.m_strCameraOID, camera.m_byteOID);
+						// The order matters: the first camera's bookmark goes in at index 0 and
+						// the second's follows, matching the order of the incoming units.
+						requestObj.m_lstData.Add(bookmark);
+					}
+					CommonLib.Units.Bookmark bookmark2 = new CommonLib.Units.Bookmark();
+					CommonLib.Units.Camera camera2 = (CommonLib.Units.Camera)unit2;
+					if (camera2 != null)
+					{
+						bookmark2.m_nCameraUID = camera2.m_nUID;
+						CommonLib.Control.NVRUtil.ConvertbyteOIDTostrOID(ref bookmark2.m_strCameraOID, camera2.m_byteOID);
+						requestObj.m_lstData.Add(bookmark2);
+					}
+					this.m_ObjCenter.UpdateBookmarkCameraOID(requestObj);
+				}
+			}
+			return 0;
+		}
+		/// <summary>
+		/// Collects the bookmark list from the object center and sends it to storage as a single
+		/// evidence-locking request with a fresh sequence ID. A null or empty list sends nothing
+		/// and returns 0.
+		/// </summary>
+		protected int Req_AddEvidenceLockingList()
+		{
+			List<CommonLib.BaseObj> list = this.m_ObjCenter.SetBookmarkList();
+			if (list != null && list.Count > 0)
+			{
+				CommonLib.RequestObj requestObj = new CommonLib.RequestObj();
+				requestObj.m_nCommand = CommonLib.REQ_TYPE.EVIDENCE_LOCKING;
+				requestObj.m_nSeqID = base.GetNextSeqID();
+				requestObj.m_nParam = 128;
+				requestObj.m_lstData = list;
+				return base.RequestEx(requestObj, CommonLib.MAN_TYPE.STORAGE);
+			}
+			return 0;
+		}
+		protected int Req_GetARBFromDB(CommonLib.RequestObj ReqObj)
+		{
+			return this._DBHandler.SelectAllARB(ReqObj);
+		}
+		protected int Req_AddARBFromDB(CommonLib.RequestObj ReqObj)
+		{
+			return this._DBHandler.InsertARB(ReqObj);
+		}
+		protected int Req_UpdateARBFromDB(CommonLib.RequestObj ReqObj)
+		{
+			return this._DBHandler.UpdateARB(ReqObj);
+		}
+		/// <summary>
+		/// A SINGLE sub-command deletes one ARB entry. Every other sub-command deletes all of them.
+		/// </summary>
+		protected int Req_DeleteARBFromDB(CommonLib.RequestObj ReqObj)
+		{
+			if (ReqObj.m_nSubCommand == CommonLib.SUB_REQ_TYPE.SINGLE)
+			{
+				return this._DBHandler.DeleteARB(ReqObj);
+			}
+			return this._DBHandler.DeleteAllARB(ReqObj);
+		}
+		/// <summary>
+		/// Adds a network disk in three places, in order: the database, the local storage server's
+		/// disk list, and the object center. It then forwards the request to storage. If the disk
+		/// or the local server is missing, it returns 775 and changes nothing.
+		/// </summary>
+		protected int Req_CreateNetworkDisk(CommonLib.RequestObj ReqObj)
+		{
+			int result = 0;
+			CommonLib.Control.NetworkDiskInfo networkDiskInfo = (CommonLib.Control.NetworkDiskInfo)ReqObj.m_lstData[0];
+			CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
+			if (networkDiskInfo == null || storageServer == null)
+			{
+				result = 775;
+				return result;
+			}
+			this._DBHandler.InsertNetworkDisk(networkDiskInfo);
+			storageServer.m_lstDiskInfo.Add(networkDiskInfo);
+			this.m_ObjCenter.UpdateObject(storageServer);
+			// Setting this to 0 resets the last disk-allocation tick. Create, update and delete
+			// all reset it after changing the disk list.
+			this.m_LastDiskAllocInfoTick = 0u;
+			// The result of the forward is discarded. Once the precondition check passes, the
+			// caller always gets 0.
+			base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			return result;
+		}
+		protected int Req_UpdateNetworkDisk(CommonLib.RequestObj ReqObj)
+		{
+			int result = 0;
+			CommonLib.Control.NetworkDiskInfo networkDiskInfo = (CommonLib.Control.NetworkDiskInfo)ReqObj.m_lstData[0];
+			CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
+			if (networkDiskInfo == null || storageServer == null)
+			{
+				result = 775;
+				return result;
+			}
+			this._DBHandler.UpdateNetworkDisk(networkDiskInfo);
+			// The match is the first network-type disk with the same name. If no entry matches,
+			// only the database is updated, but the forward still happens.
+			for (int i = 0; i < storageServer.m_lstDiskInfo.Count; i++)
+			{
+				CommonLib.Control.DiskInfo diskInfo = storageServer.m_lstDiskInfo[i];
+				if (diskInfo.m_nDriveType == CommonLib.DRIVE_TYPE.NETWORK && diskInfo.m_strName.Equals(networkDiskInfo.m_strName))
+				{
+					storageServer.m_lstDiskInfo[i] = networkDiskInfo;
+					this.m_ObjCenter.UpdateObject(storageServer);
+					break;
+				}
+			}
+			this.m_LastDiskAllocInfoTick = 0u;
+			base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			return result;
+		}
+		protected int Req_DeleteNetworkDisk(CommonLib.RequestObj ReqObj)
+		{
+			int result = 0;
+			CommonLib.Control.NetworkDiskInfo networkDiskInfo = (CommonLib.Control.NetworkDiskInfo)ReqObj.m_lstData[0];
+			CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
+			if (networkDiskInfo == null || storageServer == null)
+			{
+				result = 775;
+				return result;
+			}
+			this._DBHandler.DeleteNetworkDisk(networkDiskInfo);
+			// Only the first match is removed, since the loop breaks right after it. Removing at i
+			// and then breaking keeps the loop index valid.
+			for (int i = 0; i < storageServer.m_lstDiskInfo.Count; i++)
+			{
+				CommonLib.Control.DiskInfo diskInfo = storageServer.m_lstDiskInfo[i];
+				if (diskInfo.m_nDriveType == CommonLib.DRIVE_TYPE.NETWORK && diskInfo.m_strName.Equals(networkDiskInfo.m_strName))
+				{
+					storageServer.m_lstDiskInfo.RemoveAt(i);
+					this.m_ObjCenter.UpdateObject(storageServer);
+					break;
+				}
+			}
+			this.m_LastDiskAllocInfoTick = 0u;
+			base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			return result;
+		}
+		protected int Req2_DeviceMacAddr(CommonLib.RequestObj ReqObj)
+		{
+			if (ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Units.Camera))
+			{
+				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
+				return base.OnResponseEx(ReqObj);
+			}
+			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+		}
+		/// <summary>
+		/// Replaces disks by name, in place, on the storage server whose UID equals the request's
+		/// storage UID. The whole request list must hold DiskInfo items, but only the first item's
+		/// type is checked. Names that match no disk are ignored.
+		/// </summary>
+		protected int Req2_StorageDiskAlloc(CommonLib.RequestObj ReqObj)
+		{
+			if (ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Control.DiskInfo))
+			{
+				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
+				return base.OnResponseEx(ReqObj);
+			}
+			foreach (CommonLib.Units.StorageServer current in this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)))
+			{
+				bool flag = false;
+				if (current.m_nUID == ReqObj.m_nStorageUID)
+				{
+					foreach (CommonLib.Control.DiskInfo diskInfo in ReqObj.m_lstData)
+					{
+						for (int i = 0; i < current.m_lstDiskInfo.Count; i++)
+						{
+							if (current.m_lstDiskInfo[i].m_strName == diskInfo.m_strName)
+							{
+								// Removing and then inserting at the same index keeps the list's
+								// order.
+								current.m_lstDiskInfo.RemoveAt(i);
+								current.m_lstDiskInfo.Insert(i, diskInfo);
+								flag = true;
+								break;
+							}
+						}
+					}
+					// The object center is updated only when at least one disk was replaced.
+					if (flag)
+					{
+						this.m_ObjCenter.UpdateObject(current);
+					}
+				}
+			}
+			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+		}
+		protected int Req2_StorageRecord(CommonLib.RequestObj ReqObj)
+		{
+			if (ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Control.RecordInfo))
+			{
+				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
+				return base.OnResponseEx(ReqObj);
+			}
+			// Every storage server gets the same RecordInfo reference. The backup and
+			// schedule-remote-backup handlers below follow the same pattern.
+			using (List<CommonLib.Units.Unit>.Enumerator enumerator = this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)).GetEnumerator())
+			{
+				while (enumerator.MoveNext())
+				{
+					CommonLib.Units.Unit current = enumerator.Current;
+					(current as CommonLib.Units.StorageServer).m_RecordInfo = (CommonLib.Control.RecordInfo)ReqObj.m_lstData[0];
+					this.m_ObjCenter.UpdateObject(current);
+				}
+			}
+			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+		}
+		protected int Req2_StorageBackupCommon(CommonLib.RequestObj ReqObj)
+		{
+			if (ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Control.BackupInfo))
+			{
+				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
+				return base.OnResponseEx(ReqObj);
+			}
+			using (List<CommonLib.Units.Unit>.Enumerator enumerator = this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)).GetEnumerator())
+			{
+				while (enumerator.MoveNext())
+				{
+					CommonLib.Units.Unit current = enumerator.Current;
+					(current as CommonLib.Units.StorageServer).m_BackupInfo = (CommonLib.Control.BackupInfo)ReqObj.m_lstData[0];
+					this.m_ObjCenter.UpdateObject(current);
+				}
+			}
+			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+		}
+		protected int Req2_StorageScheduleRemoteBackupCommon(CommonLib.RequestObj ReqObj)
+		{
+			if (ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Control.ScheduleRemoteBackupInfo))
+			{
+				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
+				return base.OnResponseEx(ReqObj);
+			}
+			using (List<CommonLib.Units.Unit>.Enumerator enumerator = this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)).GetEnumerator())
+			{
+				while (enumerator.MoveNext())
+				{
+					CommonLib.Units.Unit current = enumerator.Current;
+					(current as CommonLib.Units.StorageServer).m_SRBackupInfo = (CommonLib.Control.ScheduleRemoteBackupInfo)ReqObj.m_lstData[0];
+					this.m_ObjCenter.UpdateObject(current);
+				}
+			}
+			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+		}
+		/// <summary>
+		/// Applies a storage server's network settings. A change in any of the following restarts
+		/// the service and refreshes DDNS: NIC use count, remote port, or the MAC or IP of NIC 0 or
+		/// NIC 1. Any other change is only announced to clients.
+		/// </summary>
+		protected int Req2_StorageNetwork(CommonLib.RequestObj ReqObj)
+		{
+			if (ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Units.StorageServer))
+			{
+				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
+				return base.OnResponseEx(ReqObj);
+			}
+			CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)ReqObj.m_lstData[0];
+			CommonLib.Units.StorageServer storageServer2 = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
+			CommonLib.Control.NetworkInfo networkInfo = storageServer.m_NetworkInfo;
+			CommonLib.Control.NetworkInfo networkInfo2 = storageServer2.m_NetworkInfo;
+			bool flag = false;
+			// This comparison indexes NIC 0 and NIC 1 on both sides, so each network info needs at
+			// least two NIC entries.
+			if (networkInfo2.m_nNicUseCount != networkInfo.m_nNicUseCount || networkInfo2.m_nStorageRemotePort != networkInfo.m_nStorageRemotePort || networkInfo2.m_lstNicInfo[0].m_strMACAddress != networkInfo.m_lstNicInfo[0].m_strMACAddress || networkInfo2.m_lstNicInfo[1].m_strMACAddress != networkInfo.m_lstNicInfo[1].m_strMACAddress || networkInfo2.m_lstNicInfo[0].m_strIPAddress != networkInfo.m_lstNicInfo[0].m_strIPAddress || networkInfo2.m_lstNicInfo[1].m_strIPAddress != networkInfo.m_lstNicInfo[1].m_strIPAddress)
+			{
+				flag = true;
+			}
+			// The new settings are stored before the restart, so the restart and the client event
+			// both see the updated object.
+			this.m_ObjCenter.UpdateObject(storageServer);
+			if (flag)
+			{
+				CommonLib.RequestObj requestObj = new CommonLib.RequestObj();
+				requestObj.m_nCommand = CommonLib.REQ_TYPE.SERVICE_RESTART;
+				requestObj.m_nSeqID = base.GetNextSeqID();
+				requestObj.m_lstData.Add(networkInfo);
+				this.Req_ServiceRestart(requestObj);
+				this.m_DDNSRegURL.GetDdnsInfo().m_nMasterControlPort = networkInfo.m_nMasterControlPort;
+				this.m_DDNSRegURL.GetDdnsInfo().m_nHTTPPort = networkInfo.m_nHTTPPort;
+				DDNSRegisterURL dDNSRegisterURL = this.m_DDNSRegURL;
+				// Registration runs again only when DDNS is in use (m_nUseDDNS == 1). Ports are
+				// copied to the DDNS info even when it is not in use.
+				if (dDNSRegisterURL.GetDdnsInfo().m_nUseDDNS == 1u)
+				{
+					dDNSRegisterURL.SetConnectedIPolis(false);
+					this.m_DDNSRegURL.RegisterURL();
+				}
+			}
+			else
+			{
+				CommonLib.EventObj eventObj = new CommonLib.EventObj();
+				eventObj.m_nCommand = CommonLib.EVENT_TYPE.NETWORK;
+				eventObj.m_nSubCommand = CommonLib.SUB_EVENT_TYPE.NETWORK_INFO;
+				eventObj.m_nUID = storageServer.m_nUID;
+				eventObj.m_lstData.Add(networkInfo);
+				List<CommonLib.MAN_TYPE> list = new List<CommonLib.MAN_TYPE>();
+				list.Add(CommonLib.MAN_TYPE.CLIENT);
+				base.OnEventEx(eventObj, list);
+				// When no restart is needed, only the HTTP port is carried into the DDNS info; the
+				// master control port stays as it was.
+				this.m_DDNSRegURL.GetDdnsInfo().m_nHTTPPort = networkInfo.m_nHTTPPort;
+			}
+			return base.OnResponseEx(ReqObj);
+		}
+		/// <summary>
+		/// Fills DDNS info with the local ports and MAC, stores a copy on the local server, then
+		/// registers at once. The request's result code is the registration result.
+		/// </summary>
+		protected int Req2_StorageDdns(CommonLib.RequestObj ReqObj)
+		{
+			if (ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Control.DDNSInfo))
+			{
+				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
+				CommonLib.Control.NVRUtil.OutputDebugString(5, this, Utility.NiwFormat("DDNSRegisterURL::Req2_StorageDdns [{0}]", new object[]
+				{
+					CommonLib.RES_CODE.INVALID_PARAM
+				}));
+				return base.OnResponseEx(ReqObj);
+			}
+			CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
+			CommonLib.Control.DDNSInfo dDNSInfo = (CommonLib.Control.DDNSInfo)ReqObj.m_lstData[0];
+			dDNSInfo.m_nMasterControlPort = storageServer.m_NetworkInfo.m_nMasterControlPort;
+			dDNSInfo.m_nHTTPPort = storageServer.m_NetworkInfo.m_nHTTPPort;
+			// With no system NIC entries, enabling DDNS fails with NETWORK_UNAVAILABLE. Disabling
+			// it is still applied, with no IP.
+			if (storageServer.m_SystemCfg.m_lstNicInfo.Count == 0)
+			{
+				if (dDNSInfo.m_nUseDDNS != 0u)
+				{
+					ReqObj.m_nResCode = CommonLib.RES_CODE.NETWORK_UNAVAILABLE;
+				}
+				else
+				{
+					ReqObj.m_nResCode = (CommonLib.RES_CODE)this.m_DDNSRegURL.SetDDNSInfo(dDNSInfo, null);
+				}
+				CommonLib.Control.NVRUtil.OutputDebugString(5, this, Utility.NiwFormat("DDNSRegisterURL::Req2_StorageDdns NicInfoCount 0 [{0}]", new object[]
+				{
+					ReqObj.m_nResCode
+				}));
+				return base.OnResponseEx(ReqObj);
+			}
+			// An all-zero MAC on network NIC 0 means none is set, so the system configuration's
+			// NIC 0 MAC is used instead.
+			if (storageServer.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress != "00:00:00:00:00:00")
+			{
+				dDNSInfo.m_strMACAddress = Utility.NiwFormat(storageServer.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress, new object[0]);
+			}
+			else
+			{
+				dDNSInfo.m_strMACAddress = Utility.NiwFormat(storageServer.m_SystemCfg.m_lstNicInfo[0].m_strMACAddress, new object[0]);
+			}
+			// A vendor-type host name left empty is built from the MAC. This assumes
+			// "xx:xx:xx:xx:xx:xx" form: the two-character pairs start at offsets 0, 3, 6, 9, 12
+			// and 15. For example, "00:1A:2B:3C:4D:5E" gives z001a2b3c4d5e followed by the suffix.
+			if (dDNSInfo.m_nDDNSType == CommonLib.DDNS_TYPE.VENDOR && (dDNSInfo.m_strHostName == null || dDNSInfo.m_strHostName.Length == 0))
+			{
+				dDNSInfo.m_strHostName = Utility.NiwFormat("z{0}{1}{2}{3}{4}{5}.ddns-service.example", new object[]
+				{
+					dDNSInfo.m_strMACAddress.Substring(0, 2).ToLower(),
+					dDNSInfo.m_strMACAddress.Substring(3, 2).ToLower(),
+					dDNSInfo.m_strMACAddress.Substring(6, 2).ToLower(),
+					dDNSInfo.m_strMACAddress.Substring(9, 2).ToLower(),
+					dDNSInfo.m_strMACAddress.Substring(12, 2).ToLower(),
+					dDNSInfo.m_strMACAddress.Substring(15, 2).ToLower()
+				});
+			}
+			storageServer.m_DDNSInfo = dDNSInfo.Copy();
+			this.m_ObjCenter.UpdateObject(storageServer);
+			if (storageServer.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress != "00:00:00:00:00:00")
+			{
+				// Registration uses a temporary registrar. The long-lived one then takes the same
+				// info, and the NIC 0 IP only when a real MAC is present.
+				DDNSRegisterURL dDNSRegisterURL = new DDNSRegisterURL(dDNSInfo, storageServer.m_NetworkInfo.m_lstNicInfo[0].m_strIPAddress);
+				ReqObj.m_nResCode = (CommonLib.RES_CODE)dDNSRegisterURL.RegisterURL();
+				this.m_DDNSRegURL.SetDDNSInfo(dDNSInfo, storageServer.m_NetworkInfo.m_lstNicInfo[0].m_strIPAddress);
+			}
+			else
+			{
+				DDNSRegisterURL dDNSRegisterURL = new DDNSRegisterURL(dDNSInfo, null);
+				ReqObj.m_nResCode = (CommonLib.RES_CODE)dDNSRegisterURL.RegisterURL();
+				this.m_DDNSRegURL.SetDDNSInfo(dDNSInfo, null);
+			}
+			return base.OnResponseEx(ReqObj);
+		}
+		protected int Req2_StorageDiskRecord(CommonLib.RequestObj ReqObj)
+		{
+			if (ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Units.StorageServer))
+			{
+				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
+				return base.OnResponseEx(ReqObj);
+			}
+			CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)ReqObj.m_lstData[0];
+			CommonLib.Units.StorageServer storageServer2 = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
+			// The request replaces both the local server's record info and its whole disk list.
+			storageServer2.m_RecordInfo = storageServer.m_RecordInfo;
+			storageServer2.m_lstDiskInfo.Clear();
+			storageServer2.m_lstDiskInfo.AddRange(storageServer.m_lstDiskInfo);
+			this.m_ObjCenter.UpdateObject(storageServer2);
+			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+		}
+		/// <summary>
+		/// Stores every camera in the request. For each deactivated camera (m_bActivated == 0), it
+		/// deletes the live media agents of four sources: live, live 2, record and mobile. Each
+		/// source resolves to its own UID when not SELF and to the camera's UID otherwise. Items
+		/// that are not cameras are skipped.
+		/// </summary>
+		protected int Req2_CameraActivate(CommonLib.RequestObj ReqObj)
+		{
+			foreach (CommonLib.Units.Unit current in ReqObj.m_lstData)
+			{
+				Type type = current.GetType();
+				if (!(type != typeof(CommonLib.Units.Camera)))
+				{
+					this.m_ObjCenter.UpdateObject(current);
+					if ((current as CommonLib.Units.Camera).m_bActivated == 0u)
+					{
+						uint nAgentUID;
+						if ((current as CommonLib.Units.Camera).m_LiveVideoSource != CommonLib.VIDEO_SOURCE.SELF)
+						{
+							nAgentUID = (current as CommonLib.Units.Camera).m_nLiveVideoSourceUID;
+						}
+						else
+						{
+							nAgentUID = (current as CommonLib.Units.Camera).m_nUID;
+						}
+						MediaAgent mediaAgentWithVideoUID = this.m_MedProvider.GetMediaAgentWithVideoUID(nAgentUID, CommonLib.STREAM_TYPE.LIVE);
+						if (mediaAgentWithVideoUID != null)
+						{
+							this.m_MedProvider.DeleteMediaAgent(mediaAgentWithVideoUID.m_nAgentMID, true);
+						}
+						uint nAgentUID2;
+						if ((current as CommonLib.Units.Camera).m_LiveVideoSource2 != CommonLib.VIDEO_SOURCE.SELF)
+						{
+							nAgentUID2 = (current as CommonLib.Units.Camera).m_nLiveVideoSource2UID;
+						}
+						else
+						{
+							nAgentUID2 = (current as CommonLib.Units.Camera).m_nUID;
+						}
+						MediaAgent mediaAgentWithVideoUID2 = this.m_MedProvider.GetMediaAgentWithVideoUID(nAgentUID2, CommonLib.STREAM_TYPE.LIVE);
+						if (mediaAgentWithVideoUID2 != null)
+						{
+							this.m_MedProvider.DeleteMediaAgent(mediaAgentWithVideoUID2.m_nAgentMID, true);
+						}
+						uint nAgentUID3;
+						if ((current as CommonLib.Units.Camera).m_RecordVideoSource != CommonLib.VIDEO_SOURCE.SELF)
+						{
+							nAgentUID3 = (current as CommonLib.Units.Camera).m_nRecordVideoSourceUID;
+						}
+						else
+						{
+							nAgentUID3 = (current as CommonLib.Units.Camera).m_nUID;
+						}
+						// The record and mobile sources are also looked up as LIVE stream agents.
+						MediaAgent mediaAgentWithVideoUID3 = this.m_MedProvider.GetMediaAgentWithVideoUID(nAgentUID3, CommonLib.STREAM_TYPE.LIVE);
+						if (mediaAgentWithVideoUID3 != null)
+						{
+							this.m_MedProvider.DeleteMediaAgent(mediaAgentWithVideoUID3.m_nAgentMID, true);
+						}
+						uint nAgentUID4;
+						if ((current as CommonLib.Units.Camera).m_MobileVideoSource != CommonLib.VIDEO_SOURCE.SELF)
+						{
+							nAgentUID4 = (current as CommonLib.Units.Camera).m_nMobileVideoSourceUID;
+						}
+						else
+						{
+							nAgentUID4 = (current as CommonLib.Units.Camera).m_nUID;
+						}
+						MediaAgent mediaAgentWithVideoUID4 = this.m_MedProvider.GetMediaAgentWithVideoUID(nAgentUID4, CommonLib.STREAM_TYPE.LIVE);
+						if (mediaAgentWithVideoUID4 != null)
+						{
+							this.m_MedProvider.DeleteMediaAgent(mediaAgentWithVideoUID4.m_nAgentMID, true);
+						}
+					}
+				}
+			}
+			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+		}
+		/// <summary>
+		/// Copies only these fields onto the local server: Windows credentials, the event discard
+		/// duration and the file-system event discard duration. It then sends a copy of the whole
+		/// local server to storage as a SYSTEM_SETTING update. An empty list or a wrong first type
+		/// answers INVALID_PARAM.
+		/// </summary>
+		protected int Req2_SystemSetting(CommonLib.RequestObj ReqObj)
+		{
+			if (ReqObj.m_lstData.Count != 0 && !(ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Units.StorageServer)))
+			{
+				CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
+				CommonLib.Units.StorageServer storageServer2 = (CommonLib.Units.StorageServer)ReqObj.m_lstData[0];
+				storageServer.m_SystemCfg.m_strWindowsID = storageServer2.m_SystemCfg.m_strWindowsID;
+				storageServer.m_SystemCfg.m_strWindowsPassword = storageServer2.m_SystemCfg.m_strWindowsPassword;
+				storageServer.m_SystemCfg.m_nEventDiscardDuration = storageServer2.m_SystemCfg.m_nEventDiscardDuration;
+				storageServer.m_RecordInfo.m_nFSEventDiscardDuration = storageServer2.m_RecordInfo.m_nFSEventDiscardDuration;
+				this.m_ObjCenter.UpdateObject(storageServer);
+				CommonLib.RequestObj requestObj = new CommonLib.RequestObj();
+				requestObj.m_nCommand = CommonLib.REQ_TYPE.UPDATE;
+				requestObj.m_nSubCommand = CommonLib.SUB_REQ_TYPE.SYSTEM_SETTING;
+				requestObj.m_nSeqID = base.GetNextSeqID();
+				// A copy is sent, so later changes to the local server do not reach the queued
+				// request.
+				requestObj.m_lstData.Add(storageServer.Copy());
+				base.RequestEx(requestObj, CommonLib.MAN_TYPE.STORAGE);
+				base.OnResponseEx(ReqObj);
+			}
+			else
+			{
+				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
+				return base.OnResponseEx(ReqObj);
+			}
+			return 0;
+		}
+		protected int Req2_BackupSchedule(CommonLib.RequestObj ReqObj)
+		{
+			if (ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Units.BackupSchedule))
+			{
+				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
+				return base.OnResponseEx(ReqObj);
+			}
+			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+		}
+		protected int Req2_VideoInfo(CommonLib.RequestObj ReqObj)
+		{
+			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.VIDEO);
+		}
+		protected int Req2_StorageNTPClientInfo(CommonLib.RequestObj ReqObj)
+		{
+			if (ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Units.StorageServer))
+			{
+				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
+				return base.OnResponseEx(ReqObj);
+			}
+			// Every storage server takes the NTP info of the request's first server, and the
+			// request then goes to the NTP manager rather than to storage.
+			foreach (CommonLib.Units.Unit current in this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)))
+			{
+				(current as CommonLib.Units.StorageServer).m_NTPInfo = (ReqObj.m_lstData[0] as CommonLib.Units.StorageServer).m_NTPInfo;
+				this.m_ObjCenter.UpdateObject(current);
+			}
+			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.NTP);
+		}
+		/// <summary>
+		/// Sets m_bUseVA on each listed camera that is known to the object center. Unknown UIDs and
+		/// null entries are skipped. It then logs the VA flag of every camera.
+		/// </summary>
+		protected int Req2_VACameraList(CommonLib.RequestObj ReqObj)
+		{
+			if (ReqObj.m_lstData.Count != 0 && !(ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Units.Camera)))
+			{
+				foreach (CommonLib.Units.Camera current in ReqObj.m_lstData)
+				{
+					if (current != null)
+					{
+						CommonLib.Units.Camera camera = (CommonLib.Units.Camera)this.m_ObjCenter.GetUnitWithUID(current.m_nUID);
+						if (camera != null)
+						{
+							camera.m_bUseVA = current.m_bUseVA;
+							this.m_ObjCenter.UpdateObject(camera);
+						}
+					}
+				}
+				StringBuilder stringBuilder = new StringBuilder(4096);
+				List<CommonLib.Units.Unit> units = this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.Camera));
+				if (units.Count > 0)
+				{
+					stringBuilder.Append("#### VA Setting Info - ");
+					foreach (CommonLib.Units.Unit current2 in units)
+					{
+						CommonLib.Units.Camera camera2 = (CommonLib.Units.Camera)current2;
+						if (camera2 != null)
+						{
+							stringBuilder.Append(string.Format("uid[{0}]name[{1}]bUseVA[{2}], ", new object[]
+							{
+								camera2.m_nUID,
+								camera2.m_strName,
+								camera2.m_bUseVA
+							}));
+						}
+					}
+					CommonLib.Control.NVRUtil.OutputDebugString(5, this, stringBuilder.ToString());
+				}
+				base.OnResponseEx(ReqObj);
+			}
+			else
+			{
+				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
+				return base.OnResponseEx(ReqObj);
+			}
+			return 0;
+		}
+	}
+}
