@@ -10,10 +10,8 @@ using System.Runtime.Remoting;
 using CommonLib;
 
 using CommonUtil;
-using CommonUtil.MediaUtil;
 
 using CommonLib.Control;
-using CommonLib.Objects;
 
 using CommonLib.Units;
 using CommonLib.IManager;
@@ -29,17 +27,12 @@ using System.Runtime.Remoting;
 using CommonLib;
 
 using CommonUtil;
-using CommonUtil.MediaUtil;
 
 using CommonLib.Control;
-using CommonLib.Objects;
-using CommonLib.Objects.AlarmSetting;
 
 using CommonLib.Units;
 using CommonLib.IManager;
-using CommonLib.Conditions;
 using MSLib;
-using CommonUtil.MediaUtil.VideoMux;
 
 namespace DllStrgSystemMan
 {

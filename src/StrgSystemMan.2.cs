@@ -12,7 +12,7 @@ using CommonLib;
 using CommonLib.Units;
 using CommonLib.IManager;
 using CommonLib.Control;
-using PipLibrary;
+using PipeLibrary;
 using CommonUtil;
 using SnmpLib;
 

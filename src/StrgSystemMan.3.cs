@@ -9,7 +9,6 @@ using CommonLib;
 using CommonLib.Units;
 using CommonLib.Control;
 using System.Threading;
-using CommonLib.Polices;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 
@@ -289,6 +288,7 @@ namespace DllStrgSystemMan
             if (ReqObj.m_lstData.Count == 0)
             {
                 NVRUtil.OutputDebugString(Utility.NiwFormat("[ERROR] [Req_GetObjectStorageDiskAlloc] ReqObj->m_lstData->Count == 0", new object[] { }));
+                this.m_DiskAllocManualResetEvent.Set();
                 return -1;
             }
             NVRUtil.OutputDebugString(Utility.NiwFormat("[JDX] [Req_GetObjectStorageDiskAlloc] Start", new object[] { }));
@@ -298,6 +298,7 @@ namespace DllStrgSystemMan
                 {
                     NVRUtil.OutputDebugString(Utility.NiwFormat("[ERROR] [Req_GetObjectStorageDiskAlloc] ReqObj->m_lstData[0]->GetType() != StorageServer::typeid", new object[] { }));
                     ReqObj.m_nResCode = RES_CODE.RES_REQ_INVALID;
+                    this.m_DiskAllocManualResetEvent.Set();
                     return OnResponseEx(ReqObj);
                 }
                 StorageServer storageServer = (StorageServer)ReqObj.m_lstData[0];
@@ -323,8 +324,8 @@ namespace DllStrgSystemMan
                     {
                         storageServer.m_arrActivatedCamBitrate[i] = this.m_StrgServerForDiskAllocInfo.m_arrActivatedCamBitrate[i];
                     }
-                    // The reset event is signalled only on the cached path; the full scan below
-                    // leaves it as it is.
+                    // Every answer given here opens the gate again; after a full scan the answer
+                    // from the record manager opens it in Res2_StorageDiskAlloc.
                     this.m_DiskAllocManualResetEvent.Set();
                     return OnResponseEx(ReqObj);
                 }
@@ -395,6 +396,7 @@ namespace DllStrgSystemMan
                     {
                         NVRUtil.OutputDebugString(2, this, Utility.NiwFormat("[EXCEPTION] [Req_GetObjectStorageDiskAlloc] _SystemInfo::GetLocalDiskInfo", new object[] { }));
                         ReqObj.m_nResCode = RES_CODE.RES_STRG_MGMT_ERROR;
+                        this.m_DiskAllocManualResetEvent.Set();
                         return OnResponseEx(ReqObj);
                     }
                 }

@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Text;
 using CommonLib;
 using CommonLib.Control;
-using CommonLib.Config;
-using CommonLib.Def;
 using CommonLib.Units;
 using CommonUtil;
 using MSLib;
 using MSLib.Control;
-using PipLibrary;
+using PipeLibrary;
 using CommonLib.IManager;
 namespace DllStrgSystemMan
 {
@@ -35,7 +33,7 @@ namespace DllStrgSystemMan
 				// Forwarded requests in this file all carry m_nParam 128. The storage side reads
 				// it; nothing here does.
 				ReqObj.m_nParam = 128;
-				return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+				return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 			}
 			this.m_ObjCenter.SelectBookmark(ReqObj);
 			return base.OnResponseEx(ReqObj);
@@ -96,21 +94,21 @@ namespace DllStrgSystemMan
 				requestObj.m_nSeqID = base.GetNextSeqID();
 				requestObj.m_nParam = 128;
 				requestObj.m_lstData = list;
-				return base.RequestEx(requestObj, CommonLib.MAN_TYPE.STORAGE);
+				return RequestEx(requestObj, CommonLib.MAN_TYPE.STORAGE);
 			}
 			return 0;
 		}
 		protected int Req_GetARBFromDB(CommonLib.RequestObj ReqObj)
 		{
-			return this._DBHandler.SelectAllARB(ReqObj);
+			return _DBHandler.SelectAllARB(ReqObj);
 		}
 		protected int Req_AddARBFromDB(CommonLib.RequestObj ReqObj)
 		{
-			return this._DBHandler.InsertARB(ReqObj);
+			return _DBHandler.InsertARB(ReqObj);
 		}
 		protected int Req_UpdateARBFromDB(CommonLib.RequestObj ReqObj)
 		{
-			return this._DBHandler.UpdateARB(ReqObj);
+			return _DBHandler.UpdateARB(ReqObj);
 		}
 		/// <summary>
 		/// A SINGLE sub-command deletes one ARB entry. Every other sub-command deletes all of them.
@@ -119,9 +117,9 @@ namespace DllStrgSystemMan
 		{
 			if (ReqObj.m_nSubCommand == CommonLib.SUB_REQ_TYPE.SINGLE)
 			{
-				return this._DBHandler.DeleteARB(ReqObj);
+				return _DBHandler.DeleteARB(ReqObj);
 			}
-			return this._DBHandler.DeleteAllARB(ReqObj);
+			return _DBHandler.DeleteAllARB(ReqObj);
 		}
 		/// <summary>
 		/// Adds a network disk in three places, in order: the database, the local storage server's
@@ -138,7 +136,7 @@ namespace DllStrgSystemMan
 				result = 775;
 				return result;
 			}
-			this._DBHandler.InsertNetworkDisk(networkDiskInfo);
+			_DBHandler.InsertNetworkDisk(networkDiskInfo);
 			storageServer.m_lstDiskInfo.Add(networkDiskInfo);
 			this.m_ObjCenter.UpdateObject(storageServer);
 			// Setting this to 0 resets the last disk-allocation tick. Create, update and delete
@@ -146,7 +144,7 @@ namespace DllStrgSystemMan
 			this.m_LastDiskAllocInfoTick = 0u;
 			// The result of the forward is discarded. Once the precondition check passes, the
 			// caller always gets 0.
-			base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 			return result;
 		}
 		protected int Req_UpdateNetworkDisk(CommonLib.RequestObj ReqObj)
@@ -159,7 +157,7 @@ namespace DllStrgSystemMan
 				result = 775;
 				return result;
 			}
-			this._DBHandler.UpdateNetworkDisk(networkDiskInfo);
+			_DBHandler.UpdateNetworkDisk(networkDiskInfo);
 			// The match is the first network-type disk with the same name. If no entry matches,
 			// only the database is updated, but the forward still happens.
 			for (int i = 0; i < storageServer.m_lstDiskInfo.Count; i++)
@@ -173,7 +171,7 @@ namespace DllStrgSystemMan
 				}
 			}
 			this.m_LastDiskAllocInfoTick = 0u;
-			base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 			return result;
 		}
 		protected int Req_DeleteNetworkDisk(CommonLib.RequestObj ReqObj)
@@ -186,7 +184,7 @@ namespace DllStrgSystemMan
 				result = 775;
 				return result;
 			}
-			this._DBHandler.DeleteNetworkDisk(networkDiskInfo);
+			_DBHandler.DeleteNetworkDisk(networkDiskInfo);
 			// Only the first match is removed, since the loop breaks right after it. Removing at i
 			// and then breaking keeps the loop index valid.
 			for (int i = 0; i < storageServer.m_lstDiskInfo.Count; i++)
@@ -200,7 +198,7 @@ namespace DllStrgSystemMan
 				}
 			}
 			this.m_LastDiskAllocInfoTick = 0u;
-			base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 			return result;
 		}
 		protected int Req2_DeviceMacAddr(CommonLib.RequestObj ReqObj)
@@ -210,7 +208,7 @@ namespace DllStrgSystemMan
 				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
 				return base.OnResponseEx(ReqObj);
 			}
-			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 		}
 		/// <summary>
 		/// Replaces disks by name, in place, on the storage server whose UID equals the request's
@@ -251,7 +249,7 @@ namespace DllStrgSystemMan
 					}
 				}
 			}
-			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 		}
 		protected int Req2_StorageRecord(CommonLib.RequestObj ReqObj)
 		{
@@ -271,7 +269,7 @@ namespace DllStrgSystemMan
 					this.m_ObjCenter.UpdateObject(current);
 				}
 			}
-			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 		}
 		protected int Req2_StorageBackupCommon(CommonLib.RequestObj ReqObj)
 		{
@@ -289,7 +287,7 @@ namespace DllStrgSystemMan
 					this.m_ObjCenter.UpdateObject(current);
 				}
 			}
-			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 		}
 		protected int Req2_StorageScheduleRemoteBackupCommon(CommonLib.RequestObj ReqObj)
 		{
@@ -307,7 +305,7 @@ namespace DllStrgSystemMan
 					this.m_ObjCenter.UpdateObject(current);
 				}
 			}
-			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 		}
 		/// <summary>
 		/// Applies a storage server's network settings. A change in any of the following restarts
@@ -349,7 +347,7 @@ namespace DllStrgSystemMan
 				// copied to the DDNS info even when it is not in use.
 				if (dDNSRegisterURL.GetDdnsInfo().m_nUseDDNS == 1u)
 				{
-					dDNSRegisterURL.SetConnectedIPolis(false);
+					dDNSRegisterURL.SetConnectedDalbeRex(false);
 					this.m_DDNSRegURL.RegisterURL();
 				}
 			}
@@ -362,7 +360,7 @@ namespace DllStrgSystemMan
 				eventObj.m_lstData.Add(networkInfo);
 				List<CommonLib.MAN_TYPE> list = new List<CommonLib.MAN_TYPE>();
 				list.Add(CommonLib.MAN_TYPE.CLIENT);
-				base.OnEventEx(eventObj, list);
+				OnEventEx(eventObj, list);
 				// When no restart is needed, only the HTTP port is carried into the DDNS info; the
 				// master control port stays as it was.
 				this.m_DDNSRegURL.GetDdnsInfo().m_nHTTPPort = networkInfo.m_nHTTPPort;
@@ -463,7 +461,7 @@ namespace DllStrgSystemMan
 			storageServer2.m_lstDiskInfo.Clear();
 			storageServer2.m_lstDiskInfo.AddRange(storageServer.m_lstDiskInfo);
 			this.m_ObjCenter.UpdateObject(storageServer2);
-			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 		}
 		/// <summary>
 		/// Stores every camera in the request. For each deactivated camera (m_bActivated == 0), it
@@ -541,7 +539,7 @@ namespace DllStrgSystemMan
 					}
 				}
 			}
-			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 		}
 		/// <summary>
 		/// Copies only these fields onto the local server: Windows credentials, the event discard
@@ -567,7 +565,7 @@ namespace DllStrgSystemMan
 				// A copy is sent, so later changes to the local server do not reach the queued
 				// request.
 				requestObj.m_lstData.Add(storageServer.Copy());
-				base.RequestEx(requestObj, CommonLib.MAN_TYPE.STORAGE);
+				RequestEx(requestObj, CommonLib.MAN_TYPE.STORAGE);
 				base.OnResponseEx(ReqObj);
 			}
 			else
@@ -584,11 +582,11 @@ namespace DllStrgSystemMan
 				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
 				return base.OnResponseEx(ReqObj);
 			}
-			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
+			return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 		}
 		protected int Req2_VideoInfo(CommonLib.RequestObj ReqObj)
 		{
-			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.VIDEO);
+			return RequestEx(ReqObj, CommonLib.MAN_TYPE.VIDEO);
 		}
 		protected int Req2_StorageNTPClientInfo(CommonLib.RequestObj ReqObj)
 		{
@@ -604,7 +602,7 @@ namespace DllStrgSystemMan
 				(current as CommonLib.Units.StorageServer).m_NTPInfo = (ReqObj.m_lstData[0] as CommonLib.Units.StorageServer).m_NTPInfo;
 				this.m_ObjCenter.UpdateObject(current);
 			}
-			return base.RequestEx(ReqObj, CommonLib.MAN_TYPE.NTP);
+			return RequestEx(ReqObj, CommonLib.MAN_TYPE.NTP);
 		}
 		/// <summary>
 		/// Sets m_bUseVA on each listed camera that is known to the object center. Unknown UIDs and

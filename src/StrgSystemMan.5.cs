@@ -418,8 +418,8 @@ namespace DllStrgSystemMan
 
         /// <summary>
         /// Works out each disk's write bandwidth from the active cameras on it, marks overloaded
-        /// disks, and publishes a snapshot for waiters. Nothing happens unless the result is a
-        /// success.
+        /// disks, and publishes a snapshot for waiters. A failed result only opens the gate for the
+        /// next request.
         /// </summary>
         protected int Res2_StorageDiskAlloc(RequestObj ResObj)
         {
@@ -484,6 +484,10 @@ namespace DllStrgSystemMan
 
                 m_DiskAllocManualResetEvent.Set();
 
+            }
+            else
+            {
+                m_DiskAllocManualResetEvent.Set();
             }
             return 0;
         }

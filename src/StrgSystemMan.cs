@@ -11,13 +11,10 @@ using CommonLib.Control;
 using CommonLib.IManager;
 
 using CommonUtil;
-using CommonUtil.Logger;
 
-using MSLib.DataAccess;
 using MSLib.MSInfo;
 
 using PipeLibrary;
-using PipeLibrary.PipeUtility;
 
 namespace DllStrgSystemMan
 {

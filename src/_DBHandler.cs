@@ -93,6 +93,15 @@ class _DBHandler
         return StrgSystemMan.GetInstance().GetInput(CommonLib.MAN_TYPE.SYSTEM).Request(reqDB);
     }
 
+    public static int InsertBookmark(CommonLib.RequestObj ReqObj)
+    {
+        CommonLib.RequestDBObj reqDB = new CommonLib.RequestDBObj();
+        reqDB.m_nCommand = CommonLib.REQ_TYPE.DB;
+        reqDB.m_nQryMode = CommonLib.QUERY_MODE.INS_BOOK_MARK;
+        reqDB.m_qryObj = ReqObj.m_lstData[0];
+        return StrgSystemMan.GetInstance().GetInput(CommonLib.MAN_TYPE.SYSTEM).Request(reqDB);
+    }
+
     public static int UpdateBookmark(CommonLib.RequestObj ReqObj)
     {
         CommonLib.RequestDBObj reqDB = new CommonLib.RequestDBObj();
