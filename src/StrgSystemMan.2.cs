@@ -618,7 +618,10 @@ namespace DllStrgSystemMan
                 }
 			}
 
-			return OnResponseEx(ReqObj);
+			// The answer's delivery result is not passed back: a restart built internally has no
+			// requester, and only a missing local storage reports failure.
+			OnResponseEx(ReqObj);
+			return 0;
 		}
 		#endregion
 
