@@ -98,7 +98,8 @@ namespace ServiceHost
 
         public override int Request(RequestObj ReqObj)
         {
-            Record(m_lstRequest, ReqObj, "request " + ReqObj.m_nCommand + "/" + ReqObj.m_nSubCommand);
+            // A copy is kept: the same object travels on and may be changed on its way back.
+            Record(m_lstRequest, (RequestObj)ReqObj.Copy(), "request " + ReqObj.m_nCommand + "/" + ReqObj.m_nSubCommand);
             if (Answer != null)
                 return Answer(ReqObj);
             OnResponseEx(ReqObj);
