@@ -1,8 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using CommonLib;
 using CommonLib.Control;
 using CommonLib.Units;
+using DllStrgSystemMan;
 using SnmpLib;
 using Xunit;
 using static StrgFixture;
@@ -110,11 +112,21 @@ public class BackgroundTests
     {
         Device reachable = new Device { m_nUID = NewUID(), m_strAddress = "127.0.0.1", m_nStatus = (int)ST_OBJ.ACTIVE };
         Device unreachable = new Device { m_nUID = NewUID(), m_strAddress = "no-such-device-" + NewUID(), m_nStatus = (int)ST_OBJ.ACTIVE };
+        Camera cam1 = NewCamera(reachable.m_nUID), cam2 = NewCamera(unreachable.m_nUID);
         int Asked(string address) => All(SnmpMan.m_lstAskedAddress, a => a == address).Count;
         int nBefore = Asked("127.0.0.1");
-        f.Add(reachable, unreachable);
+        f.Add(reachable, unreachable, cam1, cam2);
 
         Assert.True(WaitUntil(() => Asked(unreachable.m_strAddress) >= 1 && Asked("127.0.0.1") > nBefore, 15000));
         Assert.True(WaitUntil(() => Asked(unreachable.m_strAddress) >= 2, 20000));
+
+        // The figures are kept per unit: the local storage's own, and each camera's from its device.
+        Dictionary<uint, SnmpData> figures = (Dictionary<uint, SnmpData>)typeof(StrgSystemMan).GetField("m_dicSnmpData", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f.Strg);
+        lock (figures)
+        {
+            Assert.True(figures[DEF_NETWORK.LOCAL_STORAGE_UID].m_nTotalSize > 0);
+            Assert.Equal((int)NVR_SNMP_RESPONSE_CODE.OK, figures[cam1.m_nUID].m_nResCode);
+            Assert.Equal((int)NVR_SNMP_RESPONSE_CODE.DEVICE_CH_CONNECT_FAIL, figures[cam2.m_nUID].m_nResCode);
+        }
     }
 }
