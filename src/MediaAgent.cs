@@ -94,6 +94,15 @@ namespace DllStrgSystemMan
             // then each agent's tokens.
             uint nMediaID = (Req.m_nMediaID != 0) ? Req.m_nMediaID : m_MedProvider.GetNextMediaID();
 
+            // The first multicast open takes the agent's multicast ID, from the same ID space and
+            // for the same reason before the token lock; later multicast opens share it.
+            if (Req.m_nPtclType == CLIENT_PROTOCOL_TYPE.PROTOCOL_UDP_MULTI)
+            {
+                if (m_nMulticastMID == 0)
+                    m_nMulticastMID = m_MedProvider.GetNextMediaID();
+                Req.m_nMulticastMID = m_nMulticastMID;
+            }
+
             MediaToken MedToken = new MediaToken();
             MedToken.m_nDeviceUID = Req.m_nParentUID;
             MedToken.m_nCameraUID = Req.m_nUID;
@@ -144,8 +153,13 @@ namespace DllStrgSystemMan
             return StrgSystemMan.GetInstance().OnResponseEx(ReqObj);
         }
 
+        /// <summary>
+        /// The device manager knows the stream by this agent's ID, so the request goes on under
+        /// that ID and its answer finds the agent again.
+        /// </summary>
         public int Req_MediaControl(RequestObj ReqObj)
         {
+            ((MediaCtrl)ReqObj.m_lstData[0]).m_lstMediaID[0] = m_nAgentMID;
             return StrgSystemMan.GetInstance().RequestEx(ReqObj, MAN_TYPE.MAN_STORAGE);
         }
 

@@ -223,7 +223,7 @@ namespace DllStrgSystemMan
 
                 if (Cam != null)
                 {
-                    MediaAgent MedAgent = GetMediaAgentWithVideoUID(Cam.m_nRecordVideoSourceUID, STREAM_TYPE.STREAM_LIVE);
+                    MediaAgent MedAgent = GetMediaAgentWithVideoUID((Cam.m_nRecordVideoSourceUID == 0) ? Cam.m_nUID : Cam.m_nRecordVideoSourceUID, STREAM_TYPE.STREAM_LIVE);
 
                     if (MedAgent != null)
                     {
@@ -561,15 +561,15 @@ namespace DllStrgSystemMan
         }
 
         /// <summary>
-        /// The list is copied and cleared in one locked step, so no new lookup can find these
-        /// agents while they are being torn down.
+        /// The list is copied in one locked step; each agent is then taken out of the list by its
+        /// ID and its open stream closed. An agent that another thread removed in the meantime is
+        /// skipped.
         /// </summary>
         public void DeleteMediaAgentAll()
         {
             Monitor.Enter(m_lstMediaAgent);
             MediaAgent[] MedAgentDelete = new MediaAgent[m_lstMediaAgent.Count];
             m_lstMediaAgent.CopyTo(MedAgentDelete);
-            m_lstMediaAgent.Clear();
             Monitor.Exit(m_lstMediaAgent);
 
             for (int i = 0; i < MedAgentDelete.Length; i++)

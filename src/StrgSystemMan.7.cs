@@ -36,6 +36,8 @@ namespace DllStrgSystemMan
                 case REQ_TYPE.DELETE: return Req_StorageDisConnect(ReqObj);
                 case REQ_TYPE.REQ_DEVICE_CONNECT: return Req_DeviceConnect(ReqObj);
                 case REQ_TYPE.REQ_ADD_OBJECT: return Req_AddObject(ReqObj);
+                // A device update for the recording manager; its answer runs Res_DeviceDisConnect.
+                case REQ_TYPE.REQ_SET_STRG_UPDATE: return RequestEx(ReqObj, MAN_TYPE.STORAGE);
                 case REQ_TYPE.REQ_DELETE_OBJECT: return Req_DeleteObject(ReqObj);
                 case REQ_TYPE.CLIENT_LOGIN: return Req_ClientLogin(ReqObj);
                 case REQ_TYPE.WINDOWS_LOGON: return Req_WindowsLogon(ReqObj);

@@ -26,9 +26,9 @@ public class MediaTests
         return cam;
     }
 
-    MediaReq Open(Camera cam, PeerMan client = null)
+    MediaReq Open(Camera cam, PeerMan client = null, CLIENT_PROTOCOL_TYPE ptcl = CLIENT_PROTOCOL_TYPE.TYPE_TCP)
     {
-        RequestObj res = f.Ask(Req(REQ_TYPE.REQUEST_MEDIA_OPEN1, new MediaReq { m_nParentUID = cam.m_nParentPID, m_nUID = cam.m_nUID, m_nVideoUID = cam.m_nUID }), client);
+        RequestObj res = f.Ask(Req(REQ_TYPE.REQUEST_MEDIA_OPEN1, new MediaReq { m_nParentUID = cam.m_nParentPID, m_nUID = cam.m_nUID, m_nVideoUID = cam.m_nUID, m_nPtclType = ptcl }), client);
         Assert.Equal(RES_CODE.RES_CODE_SUCCESS, res.m_nResCode);
         return (MediaReq)res.m_lstData[0];
     }
@@ -40,17 +40,20 @@ public class MediaTests
         All(f.Record.m_lstRequest, r => r.m_nCommand == cmd && ((MediaReq)r.m_lstData[0]).m_nVideoUID == cam.m_nUID).Count;
 
     [Fact]
-    public void OpenForTwoClients_OpensTheStreamOnceWithAMediaIdEach()
+    public void OpenForTwoClients_OpensTheStreamOnceWithAMediaIdEachAndOneMulticastGroup()
     {
         Camera cam = AddCamera();
-        MediaReq first = Open(cam);
-        MediaReq second = Open(cam, master);
+        MediaReq first = Open(cam, null, CLIENT_PROTOCOL_TYPE.PROTOCOL_UDP_MULTI);
+        MediaReq second = Open(cam, master, CLIENT_PROTOCOL_TYPE.PROTOCOL_UDP_MULTI);
 
         Assert.Equal(1, DeviceRequests(REQ_TYPE.REQUEST_MEDIA_OPEN1, cam));
         Assert.NotEqual(0u, first.m_nAgentMID);
         Assert.Equal(first.m_nAgentMID, second.m_nAgentMID);
         Assert.NotEqual(first.m_nMediaID, second.m_nMediaID);
         Assert.NotEqual(first.m_nAgentMID, first.m_nMediaID);
+        // The multicast group has an ID of its own in the same space, shared by both clients.
+        Assert.Equal(first.m_nMulticastMID, second.m_nMulticastMID);
+        Assert.DoesNotContain(first.m_nMulticastMID, new[] { 0u, first.m_nAgentMID, first.m_nMediaID, second.m_nMediaID });
     }
 
     [Fact]
@@ -82,17 +85,12 @@ public class MediaTests
     {
         Camera cam = AddCamera();
         MediaReq media = Open(cam);
-        // The device manager knows the stream by its agent and answers under that ID.
-        f.Record.Answer = r =>
-        {
-            ((MediaCtrl)r.m_lstData[0]).m_lstMediaID[0] = media.m_nAgentMID;
-            return f.Record.OnResponseEx(r);
-        };
         MediaCtrl ctrl = new MediaCtrl();
         ctrl.m_lstMediaID.Add(media.m_nMediaID);
 
         Assert.NotNull(f.Ask(Req(REQ_TYPE.MEDIA_CONTROL, ctrl)));
-        Assert.NotNull(Got(f.Record, REQ_TYPE.MEDIA_CONTROL));
+        // The device manager knows the stream by its agent.
+        Assert.Equal(media.m_nAgentMID, ((MediaCtrl)Got(f.Record, REQ_TYPE.MEDIA_CONTROL).m_lstData[0]).m_lstMediaID[0]);
     }
 
     [Fact]
@@ -116,6 +114,19 @@ public class MediaTests
     }
 
     [Fact]
+    public void StrgUpdateDisconnect_GoesToRecordingThenClosesTheStreamAndTellsTheManagers()
+    {
+        Camera cam = AddCamera();
+        Open(cam);
+        RequestObj res = f.Ask(Req(REQ_TYPE.REQ_SET_STRG_UPDATE, SUB_REQ_TYPE.SUB_REQ_DEVICE_DISCONNECT, cam));
+        Assert.NotNull(res);
+        Assert.NotNull(Got(f.Record, REQ_TYPE.REQ_SET_STRG_UPDATE));
+        Assert.Equal(1, DeviceRequests(REQ_TYPE.REQUEST_MEDIA_CLOSE1, cam));
+        Assert.Same(cam, GotEvent(f.Network, EVENT_TYPE.EVT_DEVICE_DISCONNECT).m_lstData[0]);
+        Assert.NotNull(GotEvent(master, EVENT_TYPE.EVT_DEVICE_DISCONNECT));
+    }
+
+    [Fact]
     public void DeactivatingACamera_RemovesItsStreams()
     {
         Camera cam = AddCamera();
@@ -135,8 +146,8 @@ public class MediaTests
     {
         using (SmtpListener smtp = new SmtpListener())
         {
+            // The camera records its own video: its record source UID is 0.
             Camera cam = AddCamera();
-            cam.m_nRecordVideoSourceUID = cam.m_nUID;
             MediaReq media = Open(cam);
             Email mail = new Email { m_Camera = cam, m_strSmtpServer = "127.0.0.1", m_nSmtpPort = smtp.Port, m_strSender = "nvr@localhost", m_strReceiver = "guard@localhost", m_strSubject = "motion" };
 

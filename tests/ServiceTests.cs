@@ -57,10 +57,15 @@ public class ServiceControlTests
         Assert.Null(GotEvent(f.Monitor, EVENT_TYPE.SERVICE_START));
         Assert.Null(GotEvent(f.Client, EVENT_TYPE.SERVICE_START));
 
+        // A stream that two clients watch is closed at the device side once.
         Camera cam = NewCamera();
         f.Add(cam);
+        MediaReq media = new MediaReq { m_nUID = cam.m_nUID, m_nVideoUID = cam.m_nUID };
+        f.Ask(Req(REQ_TYPE.REQUEST_MEDIA_OPEN1, media));
+        f.Ask(Req(REQ_TYPE.REQUEST_MEDIA_OPEN1, new MediaReq { m_nUID = cam.m_nUID, m_nVideoUID = cam.m_nUID }), f[MAN_TYPE.MAN_TYPE_NVR_MASTER]);
         Assert.NotNull(f.Ask(Req(REQ_TYPE.SERVICE_STOP)));
         Assert.NotNull(Got(f.Network, REQ_TYPE.SERVICE_STOP));
+        Assert.Single(All(f.Record.m_lstRequest, r => r.m_nCommand == REQ_TYPE.REQUEST_MEDIA_CLOSE1 && ((MediaReq)r.m_lstData[0]).m_nAgentMID == media.m_nAgentMID));
         Assert.Null(f.Strg.GetUnitWithUID(cam.m_nUID));
         Assert.NotNull(f.Local);
 
