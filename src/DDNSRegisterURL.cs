@@ -19,7 +19,8 @@ namespace DllStrgSystemMan
     /// </summary>
     class DDNSRegisterURL
     {
-        // The long-lived registrar registers again every ten minutes.
+        // The long-lived registrar registers again every ten minutes while its setting has DDNS
+        // in use.
         const int REGISTER_PERIOD = 10 * 60 * 1000;
 
         protected DDNSInfo m_DDNSInfo;
@@ -92,10 +93,7 @@ namespace DllStrgSystemMan
         public int StartService()
         {
             StopService();
-            if (m_DDNSInfo.m_nUseDDNS == 1)
-            {
-                m_Timer = new Timer(OnTimer, this, 0, REGISTER_PERIOD);
-            }
+            m_Timer = new Timer(OnTimer, this, 0, REGISTER_PERIOD);
             return 0;
         }
 
@@ -108,9 +106,14 @@ namespace DllStrgSystemMan
             return 0;
         }
 
+        /// <summary>
+        /// Registers only while the current setting has DDNS in use; a later setting can switch it
+        /// on or off.
+        /// </summary>
         public void OnTimer(object state)
         {
-            RegisterURL();
+            if (m_DDNSInfo.m_nUseDDNS == 1)
+                RegisterURL();
         }
     }
 }

@@ -343,6 +343,8 @@ namespace DllStrgSystemMan
 				this.m_DDNSRegURL.GetDdnsInfo().m_nMasterControlPort = networkInfo.m_nMasterControlPort;
 				this.m_DDNSRegURL.GetDdnsInfo().m_nHTTPPort = networkInfo.m_nHTTPPort;
 				DDNSRegisterURL dDNSRegisterURL = this.m_DDNSRegURL;
+				// The registrar takes NIC 0's new address, or none for an all-zero MAC, as at the start.
+				dDNSRegisterURL.SetDDNSInfo(dDNSRegisterURL.GetDdnsInfo(), (networkInfo.m_lstNicInfo[0].m_strMACAddress != "00:00:00:00:00:00") ? networkInfo.m_lstNicInfo[0].m_strIPAddress : null);
 				// Registration runs again only when DDNS is in use (m_nUseDDNS == 1). Ports are
 				// copied to the DDNS info even when it is not in use.
 				if (dDNSRegisterURL.GetDdnsInfo().m_nUseDDNS == 1u)

@@ -278,6 +278,9 @@ namespace DllStrgSystemMan
         {
             m_nStatus = SERVICE_STATUS.RUNNING;
             m_IpAutoScan.ContinueService();
+            // A timer that fired while paused was not re-armed, so both are started again.
+            StartHeartBeat();
+            StartListenCheckTimer();
             return 0;
         }
 
@@ -459,7 +462,8 @@ namespace DllStrgSystemMan
             StorageHeartBeatUnit heartbeat = null;
 
             // A callback can still arrive after StopHeartBeat nulls the field or after the status
-            // leaves RUNNING. Returning here skips the finally, so the timer is not re-armed.
+            // leaves RUNNING. Returning here skips the finally, so the timer is not re-armed
+            // until StartHeartBeat runs again (ContinueService).
             if (m_Timer == null || this.m_nStatus != SERVICE_STATUS.RUNNING)
                 return;
 

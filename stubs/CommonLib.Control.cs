@@ -28,7 +28,8 @@ namespace CommonLib.Control
         public int m_nStorageRemotePort;
         public int m_nMasterControlPort;
         public int m_nHTTPPort;
-        public string m_strMulticastAddress;
+        // The base of the multicast groups cameras are given, until a setting changes it.
+        public string m_strMulticastAddress = "239.1.1.1";
     }
 
     public class DDNSInfo : BaseObj

@@ -111,15 +111,20 @@ public class SettingTests
         StorageServer moved = f.LocalCopy();
         moved.m_NetworkInfo.m_lstNicInfo[0].m_strIPAddress = "127.0.0.2";
         StorageServer back = f.LocalCopy();
+        using (DdnsServer ddns = new DdnsServer(SystemServiceTests.DdnsUrl, "good"))
         try
         {
+            // With DDNS in use, the move registers the new address.
+            f.Ask(Req(REQ_TYPE.UPDATE, SUB_REQ_TYPE.STORAGE_DDNS, new DDNSInfo { m_nDDNSType = DDNS_TYPE.VENDOR, m_nUseDDNS = 1 }));
             f.Ask(Req(REQ_TYPE.UPDATE, SUB_REQ_TYPE.STORAGE_NETWORK, moved));
             Assert.Same(moved.m_NetworkInfo, Got(f.Record, REQ_TYPE.SYSTEM_INIT).m_lstData[0]);
             Assert.Equal("127.0.0.2", f.Local.m_NetworkInfo.m_lstNicInfo[0].m_strIPAddress);
+            Assert.Contains("&myip=127.0.0.2 ", ddns.Requests.Last());
         }
         finally
         {
             f.Ask(Req(REQ_TYPE.UPDATE, SUB_REQ_TYPE.STORAGE_NETWORK, back));
+            f.Ask(Req(REQ_TYPE.UPDATE, SUB_REQ_TYPE.STORAGE_DDNS, new DDNSInfo { m_nDDNSType = DDNS_TYPE.VENDOR }));
         }
     }
 

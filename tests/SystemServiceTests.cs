@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Reflection;
+using System.Threading;
 using CommonLib;
 using CommonLib.Control;
 using CommonLib.Units;
+using DllStrgSystemMan;
 using MSLib.MSInfo;
 using PipeLibrary;
 using Xunit;
@@ -15,7 +18,7 @@ using static StrgFixture;
 public class SystemServiceTests
 {
     readonly StrgFixture f;
-    static readonly string DdnsUrl = MSInfoManager.IniReadValue(MSInfoManager.CommonSession, "DDNSServer");
+    internal static readonly string DdnsUrl = MSInfoManager.IniReadValue(MSInfoManager.CommonSession, "DDNSServer");
 
     public SystemServiceTests(StrgFixture fixture)
     {
@@ -76,14 +79,24 @@ public class SystemServiceTests
     }
 
     [Fact]
-    public void DdnsSetting_StoresAndRegistersTheVendorHostName()
+    public void DdnsSetting_StoresAndRegistersTheVendorHostNameAndReRegistersOnlyWhileInUse()
     {
+        // The long-lived registrar's ten-minute timer runs from the start; its callback is fired here.
+        DDNSRegisterURL registrar = (DDNSRegisterURL)typeof(StrgSystemMan).GetField("m_DDNSRegURL", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f.Strg);
+        Assert.NotNull(typeof(DDNSRegisterURL).GetField("m_Timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(registrar));
         using (DdnsServer ddns = new DdnsServer(DdnsUrl, "nochg 127.0.0.1"))
         {
             DDNSInfo info = new DDNSInfo { m_nDDNSType = DDNS_TYPE.VENDOR, m_nUseDDNS = 1 };
             Assert.Equal(RES_CODE.RES_CODE_SUCCESS, f.Ask(Req(REQ_TYPE.UPDATE, SUB_REQ_TYPE.STORAGE_DDNS, info)).m_nResCode);
             Assert.Equal("z020000000001.ddns-service.example", f.Local.m_DDNSInfo.m_strHostName);
             Assert.StartsWith("/nic/update?hostname=z020000000001.ddns-service.example&myip=127.0.0.1", ddns.Requests.Single());
+            registrar.OnTimer(null);
+            Assert.Equal(2, ddns.Requests.Count);
+
+            f.Ask(Req(REQ_TYPE.UPDATE, SUB_REQ_TYPE.STORAGE_DDNS, new DDNSInfo { m_nDDNSType = DDNS_TYPE.VENDOR }));
+            int nSent = ddns.Requests.Count;
+            registrar.OnTimer(null);
+            Assert.Equal(nSent, ddns.Requests.Count);
         }
     }
 
@@ -94,6 +107,14 @@ public class SystemServiceTests
         NicInfoUnit nic = (NicInfoUnit)Find(f.WatchDog.m_lstReceived, u => u is NicInfoUnit n && n.strIPAddress1 == "127.0.0.1");
         Assert.Equal("02:00:00:00:00:01", nic.strMacAddress1);
         Assert.Equal(2, nic.nNicUseCount);
+
+        // A beat that falls in a pause is not sent; continuing brings the beats back.
+        int Beats() => All(f.WatchDog.m_lstReceived, u => u is StorageHeartBeatUnit).Count;
+        f.Strg.PauseService();
+        Thread.Sleep(2500);
+        int nBeats = Beats();
+        f.Strg.ContinueService();
+        Assert.True(WaitUntil(() => Beats() > nBeats, 4500));
     }
 
     [Fact]
