@@ -1,10 +1,11 @@
+// A plain stand-in for the IP auto-assignment service, which is not part of this module: it only
+// follows the manager's life cycle (start, pause, continue, stop) and assigns no addresses.
 using CommonLib;
 
 namespace DllStrgSystemMan
 {
     /// <summary>
-    /// IP Auto Scan Thread(IP자동할당 Thread). Only its life cycle is part of this module: it follows
-    /// the manager's start, pause, continue and stop.
+    /// IP Auto Scan Thread(IP자동할당 Thread).
     /// </summary>
     class IPAutoScanServer
     {

@@ -57,20 +57,26 @@ namespace DllStrgSystemMan
         public MediaToken GetMediaToken(uint nMediaID)
         {
             Lock();
-            try
+            foreach (MediaToken MedToken in m_lstToken)
             {
-                return m_lstToken.Find(MedToken => MedToken.m_nMediaID == nMediaID);
+                if (MedToken.m_nMediaID == nMediaID)
+                {
+                    UnLock();
+                    return MedToken;
+                }
             }
-            finally
-            {
-                UnLock();
-            }
+            UnLock();
+            return null;
         }
 
         public void DeleteMediaToken(uint nMediaID)
         {
             Lock();
-            m_lstToken.RemoveAll(MedToken => MedToken.m_nMediaID == nMediaID);
+            for (int i = m_lstToken.Count - 1; i >= 0; i--)
+            {
+                if (m_lstToken[i].m_nMediaID == nMediaID)
+                    m_lstToken.RemoveAt(i);
+            }
             UnLock();
         }
 
@@ -140,8 +146,9 @@ namespace DllStrgSystemMan
         {
             MediaReq Req = (MediaReq)ReqObj.m_lstData[0];
 
+            // The lock is re-entrant: the token goes and the count is read in one locked step.
             Lock();
-            m_lstToken.RemoveAll(MedToken => MedToken.m_nMediaID == Req.m_nMediaID);
+            DeleteMediaToken(Req.m_nMediaID);
             bool bLast = (m_lstToken.Count == 0);
             UnLock();
 

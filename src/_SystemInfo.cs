@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Mail;
 using System.Net.NetworkInformation;
@@ -48,11 +47,11 @@ static class _SystemInfo
             if (nic.NetworkInterfaceType == NetworkInterfaceType.Loopback || mac.Length != 6)
                 continue;
 
-            UnicastIPAddressInformation addr = nic.GetIPProperties().UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
+            UnicastIPAddressInformation addr = GetIPv4Address(nic);
 
             CommonLib.Control.NicInfo info = new CommonLib.Control.NicInfo();
             info.m_strNIC = nic.Name;
-            info.m_strMACAddress = string.Join(":", mac.Select(b => b.ToString("x2")));
+            info.m_strMACAddress = BitConverter.ToString(mac).Replace('-', ':').ToLower();
             info.m_strIPAddress = addr == null ? "0.0.0.0" : addr.Address.ToString();
             lstNicInfo.Add(info);
         }
@@ -79,14 +78,11 @@ static class _SystemInfo
             }
             return (int)CommonLib.RES_CODE.RES_CODE_SUCCESS;
         }
-        catch (Exception e) when (e is FormatException || e is ArgumentException)
-        {
-            CommonLib.Control.NVRUtil.OutputDebugString(2, "SendMail", e.Message);
-            return (int)CommonLib.RES_CODE.RES_REQ_INVALID;
-        }
         catch (Exception e)
         {
             CommonLib.Control.NVRUtil.OutputDebugString(2, "SendMail", e.Message);
+            if (e is FormatException || e is ArgumentException)
+                return (int)CommonLib.RES_CODE.RES_REQ_INVALID;
             return (int)CommonLib.RES_CODE.NETWORK_UNAVAILABLE;
         }
     }
@@ -140,17 +136,60 @@ static class _SystemInfo
     /// </summary>
     public static void SetNetworkInfo(string strMACAddress, ref CommonLib.Control.NetworkInfo info)
     {
-        CommonLib.Control.NicInfo nicInfo = info.m_lstNicInfo.FirstOrDefault(n => n.m_strMACAddress == strMACAddress);
-        NetworkInterface nic = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.GetPhysicalAddress().ToString() == strMACAddress.Replace(":", "").ToUpper());
+        CommonLib.Control.NicInfo nicInfo = null;
+        foreach (CommonLib.Control.NicInfo item in info.m_lstNicInfo)
+        {
+            if (item.m_strMACAddress == strMACAddress)
+            {
+                nicInfo = item;
+                break;
+            }
+        }
+        NetworkInterface nic = null;
+        foreach (NetworkInterface item in NetworkInterface.GetAllNetworkInterfaces())
+        {
+            if (item.GetPhysicalAddress().ToString() == strMACAddress.Replace(":", "").ToUpper())
+            {
+                nic = item;
+                break;
+            }
+        }
         if (nicInfo == null || nic == null)
             return;
 
-        UnicastIPAddressInformation addr = nic.GetIPProperties().UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
+        UnicastIPAddressInformation addr = GetIPv4Address(nic);
         string strMask = addr == null ? "255.255.255.0" : addr.IPv4Mask.ToString();
         if (IsWindows())
+        {
             RunSystemCommand("netsh", string.Format("interface ip set address name=\"{0}\" static {1} {2}", nic.Name, nicInfo.m_strIPAddress, strMask));
+        }
         else
-            RunSystemCommand("ip", string.Format("addr replace {0}/{1} dev {2}", nicInfo.m_strIPAddress, string.Concat(IPAddress.Parse(strMask).GetAddressBytes().Select(b => Convert.ToString(b, 2))).Count(c => c == '1'), nic.Name));
+        {
+            // The prefix length is the number of bits set in the mask.
+            int nPrefix = 0;
+            foreach (byte b in IPAddress.Parse(strMask).GetAddressBytes())
+            {
+                for (int i = 0; i < 8; i++)
+                {
+                    if ((b & (0x80 >> i)) != 0)
+                        nPrefix++;
+                }
+            }
+            RunSystemCommand("ip", string.Format("addr replace {0}/{1} dev {2}", nicInfo.m_strIPAddress, nPrefix, nic.Name));
+        }
+    }
+
+    /// <summary>
+    /// The card's first IPv4 address, or null when it has none.
+    /// </summary>
+    static UnicastIPAddressInformation GetIPv4Address(NetworkInterface nic)
+    {
+        foreach (UnicastIPAddressInformation addr in nic.GetIPProperties().UnicastAddresses)
+        {
+            if (addr.Address.AddressFamily == AddressFamily.InterNetwork)
+                return addr;
+        }
+        return null;
     }
 
     static bool IsWindows()
@@ -160,7 +199,9 @@ static class _SystemInfo
 
     static void RunSystemCommand(string strFile, string strArgs)
     {
-        using (Process process = Process.Start(new ProcessStartInfo(strFile, strArgs) { UseShellExecute = false }))
+        ProcessStartInfo startInfo = new ProcessStartInfo(strFile, strArgs);
+        startInfo.UseShellExecute = false;
+        using (Process process = Process.Start(startInfo))
         {
             process.WaitForExit();
         }

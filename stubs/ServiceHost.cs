@@ -198,11 +198,6 @@ namespace ServiceHost
                     return 0;
                 case QUERY_MODE.DEL_NETWORK_DISK_INFO:
                     return m_dicNetworkDisk.Remove(((NetworkDiskInfo)db.m_qryObj).m_strName) ? 0 : -1;
-                case QUERY_MODE.SEL_BOOK_MARK:
-                    Bookmark same = (Bookmark)db.m_qryObj;
-                    db.m_lstData.AddRange(m_dicBookmark.Values.Where(b => b.m_strCameraOID == same.m_strCameraOID
-                        && b.m_nStartTime == same.m_nStartTime && b.m_nOverlapTrackID == same.m_nOverlapTrackID));
-                    return 0;
                 case QUERY_MODE.SEL_BOOK_MARK_BY_NUID:
                     db.m_lstData.AddRange(m_dicBookmark.Values.Where(b => Matches(b, (BookmarkQuery)db.m_qryObj)));
                     return 0;

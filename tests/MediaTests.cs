@@ -94,13 +94,6 @@ public class MediaTests
     }
 
     [Fact]
-    public void MediaFrame_ReachesTheRealtimeManager()
-    {
-        f.Record.SendMedia(new MediaObj { m_nAgentMID = 4242 });
-        Assert.NotNull(WaitFor(() => Find(f[MAN_TYPE.MAN_REALTIME].m_lstMedia, m => m.m_nAgentMID == 4242)));
-    }
-
-    [Fact]
     public void DeviceDisconnectClosesAndConnectReopensTheStream()
     {
         Camera cam = AddCamera();

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using CommonLib;
 using CommonLib.Control;
@@ -25,6 +26,10 @@ public class ServiceTests
         Assert.Equal("127.0.0.1", local.m_NetworkInfo.m_lstNicInfo[0].m_strIPAddress);
         Assert.Equal("02:00:00:00:00:01", local.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress);
         Assert.Equal(2, local.m_NetworkInfo.m_nNicUseCount);
+        // This machine's network cards and disks.
+        Assert.Equal(SystemServiceTests.SystemMacs(), local.m_SystemCfg.m_lstNicInfo.Select(n => n.m_strMACAddress));
+        foreach (DriveInfo drive in DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady))
+            Assert.Contains(local.m_lstDiskInfo, d => d.m_strName == drive.Name && d.m_nTotalSpace == drive.TotalSize);
 
         RequestObj network = f.AtStart[MAN_TYPE.SOLRALIX_NETWORK_MANAGER].Requests.Single(r => r.m_nCommand == REQ_TYPE.REQ_SET_OBJECT_STORAGE_NETWORK);
         Assert.Same(local.m_NetworkInfo, network.m_lstData[0]);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
@@ -27,7 +26,7 @@ public class SystemServiceTests
     }
 
     // This machine's network cards as the operating system lists them.
-    static List<string> SystemMacs() => NetworkInterface.GetAllNetworkInterfaces()
+    internal static List<string> SystemMacs() => NetworkInterface.GetAllNetworkInterfaces()
         .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.GetPhysicalAddress().GetAddressBytes().Length == 6)
         .Select(n => string.Join(":", n.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("x2")))).ToList();
 
@@ -127,14 +126,5 @@ public class SystemServiceTests
         EventObj evt = WaitFor(() => GotEvent(f[MAN_TYPE.DISK_MAN], EVENT_TYPE.SYSTEM_EVENT));
         Assert.Equal(SUB_EVENT_TYPE.UPDATE_NIC_INFO, evt.m_nSubCommand);
         Assert.Equal(SystemMacs(), ((StorageServer)evt.m_lstData[0]).m_SystemCfg.m_lstNicInfo.Select(n => n.m_strMACAddress));
-    }
-
-    [Fact]
-    public void StartService_GivesTheLocalServerThisMachinesNicsAndDisks()
-    {
-        StorageServer local = (StorageServer)f.AtStart[MAN_TYPE.SOLRALIX_NETWORK_MONITOR].Requests.Single(r => r.m_nCommand == REQ_TYPE.REQ_SET_OBJECT).m_lstData[0];
-        Assert.Equal(SystemMacs(), local.m_SystemCfg.m_lstNicInfo.Select(n => n.m_strMACAddress));
-        foreach (DriveInfo drive in DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady))
-            Assert.Contains(local.m_lstDiskInfo, d => d.m_strName == drive.Name && d.m_nTotalSpace == drive.TotalSize);
     }
 }
