@@ -21,7 +21,6 @@ namespace DllStrgSystemMan
             {
                 MedAgent = CreateMediaAgent(Req, GetNextMediaID());
             }
-            Req.m_nAgentMID = MedAgent.m_nAgentMID;
             return MedAgent.Req_MediaOpen(ReqObj);
         }
 
