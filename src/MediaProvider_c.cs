@@ -106,13 +106,11 @@ namespace DllStrgSystemMan
             {
                 if (m_Timer != null)
                 {
-                    m_Timer.Change(0, 0);
+                    m_Timer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                     WaitHandle waitHandle = new AutoResetEvent(false);
                     m_Timer.Dispose(waitHandle);
-                    if (!waitHandle.WaitOne(System.Threading.Timeout.Infinite, false))
-                    {
-                        waitHandle.Close();
-                    }
+                    waitHandle.WaitOne(System.Threading.Timeout.Infinite, false);
+                    waitHandle.Close();
 
                     m_Timer = null;
                 }

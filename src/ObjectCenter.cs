@@ -138,16 +138,16 @@ internal class ObjectCenter : IDisposable
                         _DBHandler.InsertStorageServer((StorageServer)unit);
                         _DBHandler.UpdateStorageServer((StorageServer)unit);
                         networkInfo = ((StorageServer)unit).m_NetworkInfo;
-                        // The first two NIC entries are read, so the list needs at least two
-                        // items.
+                        // The first two NIC entries are read; a server with one NIC leaves the
+                        // second entry's fields empty.
                         nicInfoUnit = new NicInfoUnit
                         {
                             strNic1 = networkInfo.m_lstNicInfo[0].m_strNIC,
                             strMacAddress1 = networkInfo.m_lstNicInfo[0].m_strMACAddress,
                             strIPAddress1 = networkInfo.m_lstNicInfo[0].m_strIPAddress,
-                            strNic2 = networkInfo.m_lstNicInfo[1].m_strNIC,
-                            strMacAddress2 = networkInfo.m_lstNicInfo[1].m_strMACAddress,
-                            strIPAddress2 = networkInfo.m_lstNicInfo[1].m_strIPAddress,
+                            strNic2 = networkInfo.m_lstNicInfo.Count > 1 ? networkInfo.m_lstNicInfo[1].m_strNIC : null,
+                            strMacAddress2 = networkInfo.m_lstNicInfo.Count > 1 ? networkInfo.m_lstNicInfo[1].m_strMACAddress : null,
+                            strIPAddress2 = networkInfo.m_lstNicInfo.Count > 1 ? networkInfo.m_lstNicInfo[1].m_strIPAddress : null,
                             nNicUseCount = networkInfo.m_nNicUseCount
                         };
                         // A failed send is only logged. The unit stays in the registry and the
@@ -579,16 +579,13 @@ internal class ObjectCenter : IDisposable
                 }
                 else
                 {
-                    // With an empty cache, the database is queried instead. Its rows fill the
-                    // cache and are also left in the request as the result.
+                    // With an empty cache, the database is queried instead. Its rows are left in
+                    // the request as the result, and the whole table fills the cache, so later
+                    // queries for other cameras or times find their bookmarks there.
                     this.m_lstBookmark.Clear();
                     if (_DBHandler.SelectBookmark(ReqObj) == 0)
                     {
-                        foreach (BaseObj obj in ReqObj.m_lstData)
-                        {
-                            Bookmark item = (Bookmark)obj;
-                            this.m_lstBookmark.Add(item);
-                        }
+                        this.SetBookmarkList();
                     }
                 }
             }

@@ -230,7 +230,6 @@ namespace DllStrgSystemMan
                         snmp = SnmpMgr.RunSnmp(dev.m_strAddress, (int)info.m_nSnmpVer);
                         if (snmp != null) // 성공
                         {
-                            info.m_bSnmpSuccess = true;
                             byte nVer = snmp.nVER;
                             if ((int)info.m_nSnmpVer != nVer)  info.m_nSnmpVer = (SNMP_VERSION)nVer;
                             // The cursor is stepped back to the previous node before the current
@@ -246,12 +245,15 @@ namespace DllStrgSystemMan
                                 }
                                 catch (System.Exception e) { NVRUtil.OutputDebugString(2, this, new StackFrame(true), Utility.NiwFormat("[Exception] : {0}", e)); }
                             }
+                            // Marked only once the node is gone, so a failure the default loop
+                            // sees from now on queues the device again.
+                            info.m_bSnmpSuccess = true;
                         }
                     }
                     else // 온라인이 아니면 패스...실패도 아님.
                     {
-                        info.m_bSnmpSuccess = true;
                         RemoveFromSnmpFailList(node);
+                        info.m_bSnmpSuccess = true;
                     }
 
                     // Channel Unit Init
@@ -447,6 +449,12 @@ namespace DllStrgSystemMan
 			RequestObj t;
 
 			StorageServer util = (StorageServer)m_ObjCenter.GetUnitWithUID(DEF_NETWORK.LOCAL_STORAGE_UID);
+			// As in the restart, a start without a local storage record returns -1.
+			if(util == null)
+			{
+				NVRUtil.OutputDebugString(1, this, "!!!! Req_ServiceStart storage is null !!!!");
+				return -1;
+			}
 			if(ReqObj.m_lstData.Count > 0)
 			{
 				util.m_NetworkInfo = (NetworkInfo)ReqObj.m_lstData[0];
@@ -700,12 +708,11 @@ namespace DllStrgSystemMan
             GetSystemInfo(ref p);
             GetDiskInfo(ref p);
 
-            // Compares the first two NICs; both lists must hold at least two entries or indexing
-            // throws. Matching addresses mean the same machine, so only a system init is sent to
-            // the alarm manager; otherwise the agent and user managers get the new network
-            // settings.
+            // Compares the first two NICs; a machine with one NIC has no second address. Matching
+            // addresses mean the same machine, so only a system init is sent to the alarm
+            // manager; otherwise the agent and user managers get the new network settings.
             if(p.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress == storage.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress &&
-                p.m_NetworkInfo.m_lstNicInfo[1].m_strMACAddress == storage.m_NetworkInfo.m_lstNicInfo[1].m_strMACAddress)
+                (p.m_NetworkInfo.m_lstNicInfo.Count > 1 ? p.m_NetworkInfo.m_lstNicInfo[1].m_strMACAddress : null) == (storage.m_NetworkInfo.m_lstNicInfo.Count > 1 ? storage.m_NetworkInfo.m_lstNicInfo[1].m_strMACAddress : null))
             {
                 req = new RequestObj();
 

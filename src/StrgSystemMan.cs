@@ -441,11 +441,11 @@ namespace DllStrgSystemMan
                     // Stops further firing first. Dispose(WaitHandle) then signals only once any
                     // running callback has returned, so after the wait no heartbeat can run
                     // against a null m_Timer.
-                    m_Timer.Change(0, 0);
+                    m_Timer.Change(Timeout.Infinite, Timeout.Infinite);
                     AutoResetEvent wait = new AutoResetEvent(false);
                     m_Timer.Dispose(wait);
-                    if (!wait.WaitOne(-1, false))
-           			 		wait.Close();
+                    wait.WaitOne(-1, false);
+                    wait.Close();
                     m_Timer = null;
                 }
             }
@@ -483,9 +483,18 @@ namespace DllStrgSystemMan
             }
             finally
             {
-                // The timer is one-shot (period 0), so this re-arms it for the next beat. Sending
-                // and re-arming happen in the same callback, so beats never overlap.
-                m_Timer.Change(DEF_NETWORK.HEARTBEAT_TIME * 2, 0);
+                try
+                {
+                    // The timer is one-shot (period 0), so this re-arms it for the next beat.
+                    // Sending and re-arming happen in the same callback, so beats never overlap.
+                    // A stop that disposed or cleared the timer during this beat makes the call
+                    // fail; the separate try keeps that from escaping onto the timer thread.
+                    m_Timer.Change(DEF_NETWORK.HEARTBEAT_TIME * 2, 0);
+                }
+                catch (Exception er)
+                {
+                    NVRUtil.OutputDebugString(2, this, Utility.SolralixFormat("[EXCEPTION] m_Timer->Change(HEARTBEAT_TIME * 2, 0) : {0}", er.Message));
+                }
             }
         }
 
@@ -505,11 +514,11 @@ namespace DllStrgSystemMan
                 {
                     // Same stop sequence as the heartbeat timer: halt it, dispose it, and block
                     // until any callback in progress has finished.
-                    m_ListenCheckTimer.Change(0, 0);
+                    m_ListenCheckTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     AutoResetEvent wait = new AutoResetEvent(false);
                     m_ListenCheckTimer.Dispose(wait);
-                    if (!wait.WaitOne(-1, false))
-           			 		wait.Close();
+                    wait.WaitOne(-1, false);
+                    wait.Close();
                     m_ListenCheckTimer = null;
                 }
             }

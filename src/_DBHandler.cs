@@ -125,15 +125,15 @@ class _DBHandler
         reqDB.m_nCommand = CommonLib.REQ_TYPE.DB;
         reqDB.m_nQryMode = CommonLib.QUERY_MODE.SEL_BOOK_MARK_BY_NUID;
         reqDB.m_qryObj = ReqObj.m_lstData[0];
-        // The request's return value is ignored and this method always returns 0. Callers only
-        // learn the outcome from the rows it hands back.
-        StrgSystemMan.GetInstance().GetInput(CommonLib.MAN_TYPE.SYSTEM).Request(reqDB);
+        // The request's return value is passed back, so callers can tell a failed query from one
+        // with no rows.
+        int retVal = StrgSystemMan.GetInstance().GetInput(CommonLib.MAN_TYPE.SYSTEM).Request(reqDB);
 
         // Clearing the list before reassigning it also empties any list the caller still holds a
         // reference to. After this, ReqObj.m_lstData is the same list instance that reqDB filled.
         ReqObj.m_lstData.Clear();
         ReqObj.m_lstData = reqDB.m_lstData;
-        return 0;
+        return retVal;
     }
     /// <summary>
     /// Takes no filter from ReqObj. It is used only as the container that receives every bookmark
@@ -144,11 +144,11 @@ class _DBHandler
         CommonLib.RequestDBObj reqDB = new CommonLib.RequestDBObj();
         reqDB.m_nCommand = CommonLib.REQ_TYPE.DB;
         reqDB.m_nQryMode = CommonLib.QUERY_MODE.SEL_ALL_BOOK_MARK;
-        StrgSystemMan.GetInstance().GetInput(CommonLib.MAN_TYPE.SYSTEM).Request(reqDB);
+        int retVal = StrgSystemMan.GetInstance().GetInput(CommonLib.MAN_TYPE.SYSTEM).Request(reqDB);
 
         ReqObj.m_lstData.Clear();
         ReqObj.m_lstData = reqDB.m_lstData;
-        return 0;
+        return retVal;
     }
     public static int UpdateBookmarkCameraOID(CommonLib.RequestObj ReqObj)
     {
@@ -192,7 +192,7 @@ class _DBHandler
         CommonLib.RequestDBObj reqDB = new CommonLib.RequestDBObj();
         reqDB.m_nCommand = CommonLib.REQ_TYPE.DB;
         reqDB.m_nQryMode = CommonLib.QUERY_MODE.SEL_IMAGE_TAG_INFO;
-        // Unlike the bookmark selects, this method passes the request's return code back to the
+        // Like the bookmark selects, this method passes the request's return code back to the
         // caller.
         int retVal = StrgSystemMan.GetInstance().GetInput(CommonLib.MAN_TYPE.SYSTEM).Request(reqDB);
 

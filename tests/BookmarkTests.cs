@@ -120,11 +120,15 @@ public class BookmarkTests
         string oid = "sel" + NewUID();
         Bookmark cached = BM(oid, 500);
         AddBookmark(cached);
-        Bookmark onlyInDb = BM(oid, 600);
+        Bookmark onlyInDb = BM(oid, 600), otherCamera = BM("sel" + NewUID(), 600);
         onlyInDb.m_nUID = 900000 + NewUID();
+        otherCamera.m_nUID = 900000 + NewUID();
         lock (f.Db)
+        {
             f.Db.m_dicBookmark[onlyInDb.m_nUID] = onlyInDb;
-        BookmarkQuery Query() => new BookmarkQuery { m_strCameraOID = oid, m_nStartTime = 0, m_nEndTime = 1000 };
+            f.Db.m_dicBookmark[otherCamera.m_nUID] = otherCamera;
+        }
+        BookmarkQuery Query(string cam = null) => new BookmarkQuery { m_strCameraOID = cam ?? oid, m_nStartTime = 0, m_nEndTime = 1000 };
 
         Assert.Equal(new BaseObj[] { cached }, f.Ask(Req(REQ_TYPE.REQ_SEL_BOOKMARK, Query())).m_lstData);
 
@@ -132,6 +136,8 @@ public class BookmarkTests
         RequestObj fromDb = f.Ask(Req(REQ_TYPE.REQ_SEL_BOOKMARK, Query()));
         Assert.Equal(2, fromDb.m_lstData.Count);
         Assert.Contains(onlyInDb, fromDb.m_lstData);
+        // The first select after the cache was emptied loads the whole table, not just its rows.
+        Assert.Equal(new BaseObj[] { otherCamera }, f.Ask(Req(REQ_TYPE.REQ_SEL_BOOKMARK, Query(otherCamera.m_strCameraOID))).m_lstData);
     }
 
     [Fact]

@@ -78,6 +78,15 @@ public class ServiceControlTests
         Assert.NotNull(Got(f.Network, REQ_TYPE.SYSTEM_INIT));
         Assert.Same(info, f.Local.m_NetworkInfo);
         Assert.NotNull(GotEvent(f[MAN_TYPE.SOLRALIX_STRG_SEQUENCE], EVENT_TYPE.SERVICE_RESTART));
+
+        // A restart with no settings leaves no local record: a start then fails with -1, as a
+        // restart does, and a system init brings the record back.
+        StorageServer local = f.Local;
+        Assert.NotNull(f.Ask(Req(REQ_TYPE.SERVICE_RESTART)));
+        Assert.Null(f.Local);
+        Assert.Equal(-1, f.Client.Send(Req(REQ_TYPE.SERVICE_START, info)));
+        f.Ask(Req(REQ_TYPE.SYSTEM_INIT, local));
+        Assert.Same(local, f.Local);
     }
 
     [Fact]
@@ -117,6 +126,14 @@ public class ServiceControlTests
         f.Ask(Req(REQ_TYPE.DELETE, master));
         Assert.Null(f.Strg.GetUnitWithUID(2));
         Assert.False(f.Db.m_dicStorage.ContainsKey(2));
+
+        // A server with one network card whose first address is the local one's.
+        StorageServer single = new StorageServer { m_nUID = 3, m_strUserID = "admin", m_strPassword = Encode("4321") };
+        single.m_NetworkInfo.m_lstNicInfo.RemoveAt(1);
+        single.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress = f.Local.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress;
+        Assert.Equal(RES_CODE.RES_CODE_SUCCESS, f.Ask(Req(REQ_TYPE.STORAGE_CONNECT, single)).m_nResCode);
+        Assert.Equal((int)ST_OBJ.ACTIVE, f.Strg.GetUnitWithUID(3).m_nStatus);
+        f.Ask(Req(REQ_TYPE.DELETE, single));
     }
 
     [Fact]
