@@ -30,9 +30,8 @@ namespace DllStrgSystemMan
 			{
 				ReqObj.m_nCommand = CommonLib.REQ_TYPE.SELECT;
 				ReqObj.m_nSubCommand = CommonLib.SUB_REQ_TYPE.BOOKMARK;
-				// Forwarded requests in this file all carry m_nParam 128. The storage side reads
-				// it; nothing here does.
-				ReqObj.m_nParam = 128;
+				// The answer comes back to Res_GetOverlapTrackNum, which matches on this tag.
+				ReqObj.m_nParam = (int)CommonLib.REQ_TYPE.REQ_SEL_BOOKMARK;
 				return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 			}
 			this.m_ObjCenter.SelectBookmark(ReqObj);
@@ -92,7 +91,7 @@ namespace DllStrgSystemMan
 				CommonLib.RequestObj requestObj = new CommonLib.RequestObj();
 				requestObj.m_nCommand = CommonLib.REQ_TYPE.EVIDENCE_LOCKING;
 				requestObj.m_nSeqID = base.GetNextSeqID();
-				requestObj.m_nParam = 128;
+				requestObj.m_nParam = (int)CommonLib.REQ_TYPE.REQ_SEL_BOOKMARK;
 				requestObj.m_lstData = list;
 				return RequestEx(requestObj, CommonLib.MAN_TYPE.STORAGE);
 			}

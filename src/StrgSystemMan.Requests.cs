@@ -677,12 +677,12 @@ namespace DllStrgSystemMan
             }
 
             // An overlap track ID of -1 means a bookmark for every channel, which is handed to the
-            // record manager as an advanced search request with param 125.
+            // record manager as an advanced search request tagged REQ_ADD_BOOKMARK.
             if (addBookmark.m_nOverlapTrackID == -1)
             {
                 ReqObj.m_nCommand = REQ_TYPE.REQ_ADVANCED;
                 ReqObj.m_nSubCommand = SUB_REQ_TYPE.SUB_SRCH_BOOKMARK_ALL_CHANNEL_ADD;
-                ReqObj.m_nParam = 125;
+                ReqObj.m_nParam = (int)REQ_TYPE.REQ_ADD_BOOKMARK;
 
                 return RequestEx(ReqObj, MAN_TYPE.MAN_RECORD);
             }
@@ -707,7 +707,7 @@ namespace DllStrgSystemMan
                     {
                         ReqObj.m_nCommand = REQ_TYPE.REQ_ADVANCED;
                         ReqObj.m_nSubCommand = SUB_REQ_TYPE.SUB_SRCH_BOOKMARK_NEW;
-                        ReqObj.m_nParam = 125;
+                        ReqObj.m_nParam = (int)REQ_TYPE.REQ_ADD_BOOKMARK;
 
                         return RequestEx(ReqObj, MAN_TYPE.MAN_RECORD);
                     }
@@ -724,7 +724,7 @@ namespace DllStrgSystemMan
                     // then sends the reply instead of this handler.
                     if (addBookmark.m_nLockingFlag > 0)
                     {
-                        ReqObj.m_nParam = 125;
+                        ReqObj.m_nParam = (int)REQ_TYPE.REQ_ADD_BOOKMARK;
                         return RequestEx(ReqObj, MAN_TYPE.MAN_RECORD);
                     }
                 }
