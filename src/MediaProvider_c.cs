@@ -15,23 +15,6 @@ using CommonLib.Control;
 
 using CommonLib.Units;
 using CommonLib.IManager;
-
-using System.Threading;
-using System.Collections;
-using System.Collections.Generic;
-
-using System.Runtime.Remoting;
-
-
-
-using CommonLib;
-
-using CommonUtil;
-
-using CommonLib.Control;
-
-using CommonLib.Units;
-using CommonLib.IManager;
 using MSLib;
 
 namespace DllStrgSystemMan
@@ -117,7 +100,7 @@ namespace DllStrgSystemMan
             }
             catch (Exception exception)
             {
-                NVRUtil.OutputDebugString(2, this, Utility.NiwFormat("[EXCEPTION] MediaProvider::~MediaProvider[ErrCode(-1)] : {0}", new object[] { exception.Message }));
+                NVRUtil.OutputDebugString(2, this, Utility.NiwFormat("[EXCEPTION] MediaProvider::~MediaProvider[ErrCode(-1)] : {0}", exception.Message));
             }
             finally
             {
@@ -127,7 +110,7 @@ namespace DllStrgSystemMan
             }
 
             //-----------------------------
-            m_bMediaThread = (bool)false;
+            m_bMediaThread = false;
             m_lstMediaObj.Clear();
         }
 
@@ -140,7 +123,7 @@ namespace DllStrgSystemMan
 
         public int ReleaseService()
         {
-            m_bMediaThread = (bool)false;
+            m_bMediaThread = false;
             return 0;
         }
 
@@ -278,7 +261,7 @@ namespace DllStrgSystemMan
                                     continue;
                                 }
                             }
-                            MediaObj MedObj = (MediaObj)m_lstMediaObj.Dequeue();
+                            MediaObj MedObj = m_lstMediaObj.Dequeue();
                             // The lock is released before OnMedia, so SendMedia producers are not
                             // blocked while the recorder processes a frame.
                             Monitor.Exit(m_lstMediaObj);
@@ -879,70 +862,70 @@ namespace DllStrgSystemMan
                 List<uint> lstVideoUID = new List<uint>();
                 if (((Camera)unit).m_LiveVideoSource == VIDEO_SOURCE.VIDEO_SOURCE_CURRENT)
                 {
-                    lstVideoUID.Add(((Unit)unit).m_nUID);
+                    lstVideoUID.Add(unit.m_nUID);
                 }
                 else
                 {
-                    lstVideoUID.Add((((Camera)unit).m_nLiveVideoSourceUID == 0) ? ((Unit)unit).m_nUID : ((Camera)unit).m_nLiveVideoSourceUID);
+                    lstVideoUID.Add((((Camera)unit).m_nLiveVideoSourceUID == 0) ? unit.m_nUID : ((Camera)unit).m_nLiveVideoSourceUID);
                 }
 
                 if (((Camera)unit).m_LiveVideoSource2 == VIDEO_SOURCE.VIDEO_SOURCE_CURRENT)
                 {
-                    if (!lstVideoUID.Contains(((Unit)unit).m_nUID))
+                    if (!lstVideoUID.Contains(unit.m_nUID))
                     {
-                        lstVideoUID.Add(((Unit)unit).m_nUID);
+                        lstVideoUID.Add(unit.m_nUID);
                     }
                 }
                 else
                 {
-                    if (!lstVideoUID.Contains((((Camera)unit).m_nLiveVideoSource2UID == 0) ? ((Unit)unit).m_nUID : ((Camera)unit).m_nLiveVideoSource2UID))
+                    if (!lstVideoUID.Contains((((Camera)unit).m_nLiveVideoSource2UID == 0) ? unit.m_nUID : ((Camera)unit).m_nLiveVideoSource2UID))
                     {
-                        lstVideoUID.Add((((Camera)unit).m_nLiveVideoSource2UID == 0) ? ((Unit)unit).m_nUID : ((Camera)unit).m_nLiveVideoSource2UID);
+                        lstVideoUID.Add((((Camera)unit).m_nLiveVideoSource2UID == 0) ? unit.m_nUID : ((Camera)unit).m_nLiveVideoSource2UID);
                     }
                 }
 
                 if (((Camera)unit).m_RecordVideoSource == VIDEO_SOURCE.VIDEO_SOURCE_CURRENT)
                 {
-                    if (!lstVideoUID.Contains(((Unit)unit).m_nUID))
+                    if (!lstVideoUID.Contains(unit.m_nUID))
                     {
-                        lstVideoUID.Add(((Unit)unit).m_nUID);
+                        lstVideoUID.Add(unit.m_nUID);
                     }
                 }
                 else
                 {
-                    if (!lstVideoUID.Contains((((Camera)unit).m_nRecordVideoSourceUID == 0) ? ((Unit)unit).m_nUID : ((Camera)unit).m_nRecordVideoSourceUID))
+                    if (!lstVideoUID.Contains((((Camera)unit).m_nRecordVideoSourceUID == 0) ? unit.m_nUID : ((Camera)unit).m_nRecordVideoSourceUID))
                     {
-                        lstVideoUID.Add((((Camera)unit).m_nRecordVideoSourceUID == 0) ? ((Unit)unit).m_nUID : ((Camera)unit).m_nRecordVideoSourceUID);
+                        lstVideoUID.Add((((Camera)unit).m_nRecordVideoSourceUID == 0) ? unit.m_nUID : ((Camera)unit).m_nRecordVideoSourceUID);
                     }
                 }
 
                 if (((Camera)unit).m_RecordVideoSource2 == VIDEO_SOURCE.VIDEO_SOURCE_CURRENT)
                 {
-                    if (!lstVideoUID.Contains(((Unit)unit).m_nUID))
+                    if (!lstVideoUID.Contains(unit.m_nUID))
                     {
-                        lstVideoUID.Add(((Unit)unit).m_nUID);
+                        lstVideoUID.Add(unit.m_nUID);
                     }
                 }
                 else
                 {
-                    if (!lstVideoUID.Contains((((Camera)unit).m_nRecordVideoSource2UID == 0) ? ((Unit)unit).m_nUID : ((Camera)unit).m_nRecordVideoSource2UID))
+                    if (!lstVideoUID.Contains((((Camera)unit).m_nRecordVideoSource2UID == 0) ? unit.m_nUID : ((Camera)unit).m_nRecordVideoSource2UID))
                     {
-                        lstVideoUID.Add((((Camera)unit).m_nRecordVideoSource2UID == 0) ? ((Unit)unit).m_nUID : ((Camera)unit).m_nRecordVideoSource2UID);
+                        lstVideoUID.Add((((Camera)unit).m_nRecordVideoSource2UID == 0) ? unit.m_nUID : ((Camera)unit).m_nRecordVideoSource2UID);
                     }
                 }
 
                 if (((Camera)unit).m_MobileVideoSource == VIDEO_SOURCE.VIDEO_SOURCE_CURRENT)
                 {
-                    if (!lstVideoUID.Contains(((Unit)unit).m_nUID))
+                    if (!lstVideoUID.Contains(unit.m_nUID))
                     {
-                        lstVideoUID.Add(((Unit)unit).m_nUID);
+                        lstVideoUID.Add(unit.m_nUID);
                     }
                 }
                 else
                 {
-                    if (!lstVideoUID.Contains((((Camera)unit).m_nMobileVideoSourceUID == 0) ? ((Unit)unit).m_nUID : ((Camera)unit).m_nMobileVideoSourceUID))
+                    if (!lstVideoUID.Contains((((Camera)unit).m_nMobileVideoSourceUID == 0) ? unit.m_nUID : ((Camera)unit).m_nMobileVideoSourceUID))
                     {
-                        lstVideoUID.Add((((Camera)unit).m_nMobileVideoSourceUID == 0) ? ((Unit)unit).m_nUID : ((Camera)unit).m_nMobileVideoSourceUID);
+                        lstVideoUID.Add((((Camera)unit).m_nMobileVideoSourceUID == 0) ? unit.m_nUID : ((Camera)unit).m_nMobileVideoSourceUID);
                     }
                 }
 

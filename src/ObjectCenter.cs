@@ -47,7 +47,6 @@ internal class ObjectCenter : IDisposable
                 uint MotionTime = 0;
                 uint AudioTime = 0;
                 uint VideoLossTime = 0;
-                uint[] AlarmTime = null;
                 uint FaceTime = 0;
                 uint IVTime = 0;
                 uint DefocusdTime = 0;
@@ -65,7 +64,6 @@ internal class ObjectCenter : IDisposable
                             AudioTime = objectStatus2.m_nAudioDetectionTime;
                             VideoLossTime = objectStatus2.m_nVideoLossEventTime;
                             Alarm = new uint[] { 0, 0, 0, 0, 0, 0, 0, 0 };
-                            AlarmTime = Alarm;
                             for (int i = 0; i < Alarm.Length; i++)
                             {
                                 Alarm[i] = objectStatus2.m_arAlarmEventTime[i];
@@ -173,7 +171,7 @@ internal class ObjectCenter : IDisposable
                                 objectStatus.m_nVideoLossEventTime = VideoLossTime;
                                 for (int j = 0; j < objectStatus.m_arAlarmEventTime.Length; j++)
                                 {
-                                    objectStatus.m_arAlarmEventTime[j] = AlarmTime[j];
+                                    objectStatus.m_arAlarmEventTime[j] = Alarm[j];
                                 }
 
                                 objectStatus.m_nIVEventTime = IVTime;
@@ -219,7 +217,7 @@ internal class ObjectCenter : IDisposable
                         break;
                     }
 
-                    if (!(unit.GetType() == typeof(Camera)))
+                    if (unit.GetType() != typeof(Camera))
                     {
                         break;
                     }
@@ -251,7 +249,7 @@ internal class ObjectCenter : IDisposable
                             break;
                         }
 
-                        if (!(unit2.GetType() == typeof(Camera)))
+                        if (unit2.GetType() != typeof(Camera))
                         {
                             break;
                         }
@@ -433,7 +431,6 @@ internal class ObjectCenter : IDisposable
         var retVal = -1;
         lock (this.m_lstBookmark)
         {
-            new Bookmark();
             Bookmark bookmark;
             // At the cap of 512, the oldest unlocked bookmark is deleted. The request is reused
             // for the delete and then restored to the original bookmark with the insert command.
@@ -598,7 +595,7 @@ internal class ObjectCenter : IDisposable
     /// </summary>
     public void BookmarkDateSort(List<Bookmark> m_lstBookmark)
     {
-        var item = new Bookmark();
+        Bookmark item;
         for (int i = 0; i < m_lstBookmark.Count; i++)
         {
             var num = i;

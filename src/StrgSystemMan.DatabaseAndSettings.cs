@@ -127,13 +127,11 @@ namespace DllStrgSystemMan
 		/// </summary>
 		protected int Req_CreateNetworkDisk(CommonLib.RequestObj ReqObj)
 		{
-			int result = 0;
 			CommonLib.Control.NetworkDiskInfo networkDiskInfo = (CommonLib.Control.NetworkDiskInfo)ReqObj.m_lstData[0];
 			CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
 			if (networkDiskInfo == null || storageServer == null)
 			{
-				result = 775;
-				return result;
+				return 775;
 			}
 			_DBHandler.InsertNetworkDisk(networkDiskInfo);
 			storageServer.m_lstDiskInfo.Add(networkDiskInfo);
@@ -144,17 +142,15 @@ namespace DllStrgSystemMan
 			// The result of the forward is discarded. Once the precondition check passes, the
 			// caller always gets 0.
 			RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
-			return result;
+			return 0;
 		}
 		protected int Req_UpdateNetworkDisk(CommonLib.RequestObj ReqObj)
 		{
-			int result = 0;
 			CommonLib.Control.NetworkDiskInfo networkDiskInfo = (CommonLib.Control.NetworkDiskInfo)ReqObj.m_lstData[0];
 			CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
 			if (networkDiskInfo == null || storageServer == null)
 			{
-				result = 775;
-				return result;
+				return 775;
 			}
 			_DBHandler.UpdateNetworkDisk(networkDiskInfo);
 			// The match is the first network-type disk with the same name. If no entry matches,
@@ -171,17 +167,15 @@ namespace DllStrgSystemMan
 			}
 			this.m_LastDiskAllocInfoTick = 0u;
 			RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
-			return result;
+			return 0;
 		}
 		protected int Req_DeleteNetworkDisk(CommonLib.RequestObj ReqObj)
 		{
-			int result = 0;
 			CommonLib.Control.NetworkDiskInfo networkDiskInfo = (CommonLib.Control.NetworkDiskInfo)ReqObj.m_lstData[0];
 			CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
 			if (networkDiskInfo == null || storageServer == null)
 			{
-				result = 775;
-				return result;
+				return 775;
 			}
 			_DBHandler.DeleteNetworkDisk(networkDiskInfo);
 			// Only the first match is removed, since the loop breaks right after it. Removing at i
@@ -198,7 +192,7 @@ namespace DllStrgSystemMan
 			}
 			this.m_LastDiskAllocInfoTick = 0u;
 			RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
-			return result;
+			return 0;
 		}
 		protected int Req2_DeviceMacAddr(CommonLib.RequestObj ReqObj)
 		{
@@ -259,14 +253,10 @@ namespace DllStrgSystemMan
 			}
 			// Every storage server gets the same RecordInfo reference. The backup and
 			// schedule-remote-backup handlers below follow the same pattern.
-			using (List<CommonLib.Units.Unit>.Enumerator enumerator = this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)).GetEnumerator())
+			foreach (CommonLib.Units.StorageServer storage in this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)))
 			{
-				while (enumerator.MoveNext())
-				{
-					CommonLib.Units.Unit current = enumerator.Current;
-					(current as CommonLib.Units.StorageServer).m_RecordInfo = (CommonLib.Control.RecordInfo)ReqObj.m_lstData[0];
-					this.m_ObjCenter.UpdateObject(current);
-				}
+				storage.m_RecordInfo = (CommonLib.Control.RecordInfo)ReqObj.m_lstData[0];
+				this.m_ObjCenter.UpdateObject(storage);
 			}
 			return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 		}
@@ -277,14 +267,10 @@ namespace DllStrgSystemMan
 				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
 				return base.OnResponseEx(ReqObj);
 			}
-			using (List<CommonLib.Units.Unit>.Enumerator enumerator = this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)).GetEnumerator())
+			foreach (CommonLib.Units.StorageServer storage in this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)))
 			{
-				while (enumerator.MoveNext())
-				{
-					CommonLib.Units.Unit current = enumerator.Current;
-					(current as CommonLib.Units.StorageServer).m_BackupInfo = (CommonLib.Control.BackupInfo)ReqObj.m_lstData[0];
-					this.m_ObjCenter.UpdateObject(current);
-				}
+				storage.m_BackupInfo = (CommonLib.Control.BackupInfo)ReqObj.m_lstData[0];
+				this.m_ObjCenter.UpdateObject(storage);
 			}
 			return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 		}
@@ -295,14 +281,10 @@ namespace DllStrgSystemMan
 				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
 				return base.OnResponseEx(ReqObj);
 			}
-			using (List<CommonLib.Units.Unit>.Enumerator enumerator = this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)).GetEnumerator())
+			foreach (CommonLib.Units.StorageServer storage in this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)))
 			{
-				while (enumerator.MoveNext())
-				{
-					CommonLib.Units.Unit current = enumerator.Current;
-					(current as CommonLib.Units.StorageServer).m_SRBackupInfo = (CommonLib.Control.ScheduleRemoteBackupInfo)ReqObj.m_lstData[0];
-					this.m_ObjCenter.UpdateObject(current);
-				}
+				storage.m_SRBackupInfo = (CommonLib.Control.ScheduleRemoteBackupInfo)ReqObj.m_lstData[0];
+				this.m_ObjCenter.UpdateObject(storage);
 			}
 			return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 		}
@@ -341,14 +323,13 @@ namespace DllStrgSystemMan
 				this.Req_ServiceRestart(requestObj);
 				this.m_DDNSRegURL.GetDdnsInfo().m_nMasterControlPort = networkInfo.m_nMasterControlPort;
 				this.m_DDNSRegURL.GetDdnsInfo().m_nHTTPPort = networkInfo.m_nHTTPPort;
-				DDNSRegisterURL dDNSRegisterURL = this.m_DDNSRegURL;
 				// The registrar takes NIC 0's new address, or none for an all-zero MAC, as at the start.
-				dDNSRegisterURL.SetDDNSInfo(dDNSRegisterURL.GetDdnsInfo(), (networkInfo.m_lstNicInfo[0].m_strMACAddress != "00:00:00:00:00:00") ? networkInfo.m_lstNicInfo[0].m_strIPAddress : null);
+				this.m_DDNSRegURL.SetDDNSInfo(this.m_DDNSRegURL.GetDdnsInfo(), (networkInfo.m_lstNicInfo[0].m_strMACAddress != "00:00:00:00:00:00") ? networkInfo.m_lstNicInfo[0].m_strIPAddress : null);
 				// Registration runs again only when DDNS is in use (m_nUseDDNS == 1). Ports are
 				// copied to the DDNS info even when it is not in use.
-				if (dDNSRegisterURL.GetDdnsInfo().m_nUseDDNS == 1u)
+				if (this.m_DDNSRegURL.GetDdnsInfo().m_nUseDDNS == 1u)
 				{
-					dDNSRegisterURL.SetConnectedDalbeRex(false);
+					this.m_DDNSRegURL.SetConnectedDalbeRex(false);
 					this.m_DDNSRegURL.RegisterURL();
 				}
 			}
@@ -377,10 +358,7 @@ namespace DllStrgSystemMan
 			if (ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Control.DDNSInfo))
 			{
 				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
-				CommonLib.Control.NVRUtil.OutputDebugString(5, this, Utility.NiwFormat("DDNSRegisterURL::Req2_StorageDdns [{0}]", new object[]
-				{
-					CommonLib.RES_CODE.INVALID_PARAM
-				}));
+				CommonLib.Control.NVRUtil.OutputDebugString(5, this, Utility.NiwFormat("DDNSRegisterURL::Req2_StorageDdns [{0}]", CommonLib.RES_CODE.INVALID_PARAM));
 				return base.OnResponseEx(ReqObj);
 			}
 			CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
@@ -399,36 +377,31 @@ namespace DllStrgSystemMan
 				{
 					ReqObj.m_nResCode = (CommonLib.RES_CODE)this.m_DDNSRegURL.SetDDNSInfo(dDNSInfo, null);
 				}
-				CommonLib.Control.NVRUtil.OutputDebugString(5, this, Utility.NiwFormat("DDNSRegisterURL::Req2_StorageDdns NicInfoCount 0 [{0}]", new object[]
-				{
-					ReqObj.m_nResCode
-				}));
+				CommonLib.Control.NVRUtil.OutputDebugString(5, this, Utility.NiwFormat("DDNSRegisterURL::Req2_StorageDdns NicInfoCount 0 [{0}]", ReqObj.m_nResCode));
 				return base.OnResponseEx(ReqObj);
 			}
 			// An all-zero MAC on network NIC 0 means none is set, so the system configuration's
 			// NIC 0 MAC is used instead.
 			if (storageServer.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress != "00:00:00:00:00:00")
 			{
-				dDNSInfo.m_strMACAddress = Utility.NiwFormat(storageServer.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress, new object[0]);
+				dDNSInfo.m_strMACAddress = Utility.NiwFormat(storageServer.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress);
 			}
 			else
 			{
-				dDNSInfo.m_strMACAddress = Utility.NiwFormat(storageServer.m_SystemCfg.m_lstNicInfo[0].m_strMACAddress, new object[0]);
+				dDNSInfo.m_strMACAddress = Utility.NiwFormat(storageServer.m_SystemCfg.m_lstNicInfo[0].m_strMACAddress);
 			}
 			// A vendor-type host name left empty is built from the MAC. This assumes
 			// "xx:xx:xx:xx:xx:xx" form: the two-character pairs start at offsets 0, 3, 6, 9, 12
 			// and 15. For example, "00:1A:2B:3C:4D:5E" gives z001a2b3c4d5e followed by the suffix.
 			if (dDNSInfo.m_nDDNSType == CommonLib.DDNS_TYPE.VENDOR && (dDNSInfo.m_strHostName == null || dDNSInfo.m_strHostName.Length == 0))
 			{
-				dDNSInfo.m_strHostName = Utility.NiwFormat("z{0}{1}{2}{3}{4}{5}.ddns-service.example", new object[]
-				{
+				dDNSInfo.m_strHostName = Utility.NiwFormat("z{0}{1}{2}{3}{4}{5}.ddns-service.example",
 					dDNSInfo.m_strMACAddress.Substring(0, 2).ToLower(),
 					dDNSInfo.m_strMACAddress.Substring(3, 2).ToLower(),
 					dDNSInfo.m_strMACAddress.Substring(6, 2).ToLower(),
 					dDNSInfo.m_strMACAddress.Substring(9, 2).ToLower(),
 					dDNSInfo.m_strMACAddress.Substring(12, 2).ToLower(),
-					dDNSInfo.m_strMACAddress.Substring(15, 2).ToLower()
-				});
+					dDNSInfo.m_strMACAddress.Substring(15, 2).ToLower());
 			}
 			storageServer.m_DDNSInfo = dDNSInfo.Copy();
 			this.m_ObjCenter.UpdateObject(storageServer);
@@ -474,8 +447,7 @@ namespace DllStrgSystemMan
 		{
 			foreach (CommonLib.Units.Unit current in ReqObj.m_lstData)
 			{
-				Type type = current.GetType();
-				if (!(type != typeof(CommonLib.Units.Camera)))
+				if (current.GetType() == typeof(CommonLib.Units.Camera))
 				{
 					this.m_ObjCenter.UpdateObject(current);
 					if ((current as CommonLib.Units.Camera).m_bActivated == 0u)
@@ -550,7 +522,7 @@ namespace DllStrgSystemMan
 		/// </summary>
 		protected int Req2_SystemSetting(CommonLib.RequestObj ReqObj)
 		{
-			if (ReqObj.m_lstData.Count != 0 && !(ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Units.StorageServer)))
+			if (ReqObj.m_lstData.Count != 0 && ReqObj.m_lstData[0].GetType() == typeof(CommonLib.Units.StorageServer))
 			{
 				CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
 				CommonLib.Units.StorageServer storageServer2 = (CommonLib.Units.StorageServer)ReqObj.m_lstData[0];
@@ -598,10 +570,10 @@ namespace DllStrgSystemMan
 			}
 			// Every storage server takes the NTP info of the request's first server, and the
 			// request then goes to the NTP manager rather than to storage.
-			foreach (CommonLib.Units.Unit current in this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)))
+			foreach (CommonLib.Units.StorageServer storage in this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)))
 			{
-				(current as CommonLib.Units.StorageServer).m_NTPInfo = (ReqObj.m_lstData[0] as CommonLib.Units.StorageServer).m_NTPInfo;
-				this.m_ObjCenter.UpdateObject(current);
+				storage.m_NTPInfo = (ReqObj.m_lstData[0] as CommonLib.Units.StorageServer).m_NTPInfo;
+				this.m_ObjCenter.UpdateObject(storage);
 			}
 			return RequestEx(ReqObj, CommonLib.MAN_TYPE.NTP);
 		}
@@ -611,7 +583,7 @@ namespace DllStrgSystemMan
 		/// </summary>
 		protected int Req2_VACameraList(CommonLib.RequestObj ReqObj)
 		{
-			if (ReqObj.m_lstData.Count != 0 && !(ReqObj.m_lstData[0].GetType() != typeof(CommonLib.Units.Camera)))
+			if (ReqObj.m_lstData.Count != 0 && ReqObj.m_lstData[0].GetType() == typeof(CommonLib.Units.Camera))
 			{
 				foreach (CommonLib.Units.Camera current in ReqObj.m_lstData)
 				{
@@ -630,17 +602,11 @@ namespace DllStrgSystemMan
 				if (units.Count > 0)
 				{
 					stringBuilder.Append("#### VA Setting Info - ");
-					foreach (CommonLib.Units.Unit current2 in units)
+					foreach (CommonLib.Units.Camera camera in units)
 					{
-						CommonLib.Units.Camera camera2 = (CommonLib.Units.Camera)current2;
-						if (camera2 != null)
+						if (camera != null)
 						{
-							stringBuilder.Append(string.Format("uid[{0}]name[{1}]bUseVA[{2}], ", new object[]
-							{
-								camera2.m_nUID,
-								camera2.m_strName,
-								camera2.m_bUseVA
-							}));
+							stringBuilder.Append(string.Format("uid[{0}]name[{1}]bUseVA[{2}], ", camera.m_nUID, camera.m_strName, camera.m_bUseVA));
 						}
 					}
 					CommonLib.Control.NVRUtil.OutputDebugString(5, this, stringBuilder.ToString());

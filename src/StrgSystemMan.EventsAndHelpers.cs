@@ -63,7 +63,7 @@ namespace DllStrgSystemMan
                 return (int)MSG_ERR_CODE.EVENT_SINGLE_CAMERA_VIDEO_OFF;
             }
             
-            ObjectStatus objStatus = m_ObjCenter.GetObjectStatus(((Unit)(Camera)objUnit).m_nUID);
+            ObjectStatus objStatus = m_ObjCenter.GetObjectStatus(objUnit.m_nUID);
 
             if (null != objStatus)
             {
@@ -193,7 +193,7 @@ namespace DllStrgSystemMan
                 return (int)MSG_ERR_CODE.EVENT_SINGLE_CAMERA_VIDEO_OFF;
             }
 
-            ObjectStatus objStatus = m_ObjCenter.GetObjectStatus(((Unit)(Camera)objUnit).m_nUID);
+            ObjectStatus objStatus = m_ObjCenter.GetObjectStatus(objUnit.m_nUID);
 
             if (null != objStatus)
             {
@@ -234,7 +234,7 @@ namespace DllStrgSystemMan
         // ----------------------------------------------------------------------
         protected int Evt_AlarmIn(EventObj EvtObj)
         {
-            Unit objUnit, objUnit2;
+            Unit objUnit;
             uint nCurTime = Win32API.GetTickCount();
 
             StorageServer objStrgUnit = null;
@@ -268,7 +268,7 @@ namespace DllStrgSystemMan
                 {
                     if (nAlarmInUID != objUnit.m_nUID) { continue; }
 
-                    ObjectStatus objStatus = m_ObjCenter.GetObjectStatus(((Unit)(Camera)objCam).m_nUID);
+                    ObjectStatus objStatus = m_ObjCenter.GetObjectStatus(objCam.m_nUID);
                     if (null == objStatus) { continue; }
 
                     int nAlarmInIndx = ((AlarmIn)objUnit).m_byteOID[8] - 1;
@@ -396,7 +396,7 @@ namespace DllStrgSystemMan
                 return (int)MSG_ERR_CODE.EVENT_SINGLE_CAMERA_VIDEO_OFF;
             }
 
-            ObjectStatus objStatus = m_ObjCenter.GetObjectStatus(((Unit)(Camera)objUnit).m_nUID);
+            ObjectStatus objStatus = m_ObjCenter.GetObjectStatus(objUnit.m_nUID);
 
             if (null != objStatus)
             {
@@ -630,7 +630,7 @@ namespace DllStrgSystemMan
         
         #endregion AssignMulticastAddress
 
-        #region CheckAlarmPrest
+        #region CheckAlarmPreset
 
         protected void CheckAlarmPreset(Unit alarmIn, Unit camera)
         {
@@ -661,7 +661,7 @@ namespace DllStrgSystemMan
             }
         }
 
-        #endregion CheckAlarmPrest
+        #endregion CheckAlarmPreset
 
         #region NiwPipe_OnReceive
 
@@ -757,7 +757,7 @@ namespace DllStrgSystemMan
                 {
                     msg = new StorageHeartBeatUnit();
 
-                    msg.time = (uint)CommonUtil.Win32API.GetTickCount();
+                    msg.time = CommonUtil.Win32API.GetTickCount();
                     msg.DoRestartRecord = true;
 
                     if (PipeErrCode.SUCCESS != NiwPipe.Send("WatchDog", PipeUtility.ObjectManager.ObjectToBytes(msg))) 

@@ -125,7 +125,7 @@ namespace DllStrgSystemMan
             else
             {
                 User tmpUser = (User)Temp;
-                int nRes = LoginClient(((User)Temp).m_strName, ((User)Temp).m_strPassword, ref tmpUser);
+                int nRes = LoginClient(tmpUser.m_strName, tmpUser.m_strPassword, ref tmpUser);
                 if (nRes == 0)
                 {
                     ReqObj.m_lstData.Clear();
@@ -287,16 +287,16 @@ namespace DllStrgSystemMan
         {
             if (ReqObj.m_lstData.Count == 0)
             {
-                NVRUtil.OutputDebugString(Utility.NiwFormat("[ERROR] [Req_GetObjectStorageDiskAlloc] ReqObj->m_lstData->Count == 0", new object[] { }));
+                NVRUtil.OutputDebugString(Utility.NiwFormat("[ERROR] [Req_GetObjectStorageDiskAlloc] ReqObj->m_lstData->Count == 0"));
                 this.m_DiskAllocManualResetEvent.Set();
                 return -1;
             }
-            NVRUtil.OutputDebugString(Utility.NiwFormat("[JDX] [Req_GetObjectStorageDiskAlloc] Start", new object[] { }));
+            NVRUtil.OutputDebugString(Utility.NiwFormat("[JDX] [Req_GetObjectStorageDiskAlloc] Start"));
             if (ReqObj.m_nSubCommand == SUB_REQ_TYPE.SUB_STRG_OBJECT_DISK_ALLOC)
             {
                 if (ReqObj.m_lstData[0].GetType() != typeof(StorageServer))
                 {
-                    NVRUtil.OutputDebugString(Utility.NiwFormat("[ERROR] [Req_GetObjectStorageDiskAlloc] ReqObj->m_lstData[0]->GetType() != StorageServer::typeid", new object[] { }));
+                    NVRUtil.OutputDebugString(Utility.NiwFormat("[ERROR] [Req_GetObjectStorageDiskAlloc] ReqObj->m_lstData[0]->GetType() != StorageServer::typeid"));
                     ReqObj.m_nResCode = RES_CODE.RES_REQ_INVALID;
                     this.m_DiskAllocManualResetEvent.Set();
                     return OnResponseEx(ReqObj);
@@ -314,7 +314,7 @@ namespace DllStrgSystemMan
                 // assigned, so later changes to the cache never reach the reply.
                 if (Win32API.GetTickDiff(this.m_LastDiskAllocInfoTick, tickCount) < (uint)(DEF_NETWORK.DISK_ALLOC_CHECK_SECOND * 1000))
                 {
-                    NVRUtil.OutputDebugString(Utility.NiwFormat("[Strg::Req_GetObjectStorageDiskAlloc] Request in Check_Second!!", new object[] { }));
+                    NVRUtil.OutputDebugString(Utility.NiwFormat("[Strg::Req_GetObjectStorageDiskAlloc] Request in Check_Second!!"));
                     storageServer.m_lstDiskInfo.Clear();
                     foreach (DiskInfo current in this.m_StrgServerForDiskAllocInfo.m_lstDiskInfo)
                     {
@@ -358,10 +358,9 @@ namespace DllStrgSystemMan
                             // reply.
                             if (current3.m_nFormatStatus == FORMAT_STATUS.FORMATTED)
                             {
-                                DiskInfo[] array2 = array;
-                                for (int j = 0; j < array2.Length; j++)
+                                for (int j = 0; j < array.Length; j++)
                                 {
-                                    DiskInfo diskInfo = array2[j];
+                                    DiskInfo diskInfo = array[j];
                                     if (current3.m_strName == diskInfo.m_strName)
                                     {
                                         current3.m_nDiskStatus = diskInfo.m_nDiskStatus;
@@ -369,13 +368,12 @@ namespace DllStrgSystemMan
                                         storageServer.m_lstDiskInfo.Add(current3);
                                         flag = true;
                                         NVRUtil.OutputDebugString(Utility.NiwFormat("[JDX] [Req_GetObject](Total : {0} Free : {1} Used : {2}  DiskStatus : {3}  StorageUid : {4}  strName : {5}",
-                                            new object[] { current3.m_nTotalSpace,
-                                                           current3.m_nFreeSpace,
-                                                           current3.m_nUsedSpace,
-                                                           current3.m_nDiskStatus,
-                                                           current3.m_nStorageUID,
-                                                           current3.m_strName
-                                            }));
+                                            current3.m_nTotalSpace,
+                                            current3.m_nFreeSpace,
+                                            current3.m_nUsedSpace,
+                                            current3.m_nDiskStatus,
+                                            current3.m_nStorageUID,
+                                            current3.m_strName));
                                         break;
                                     }
                                 }
@@ -394,7 +392,7 @@ namespace DllStrgSystemMan
                     }
                     catch (Exception)
                     {
-                        NVRUtil.OutputDebugString(2, this, Utility.NiwFormat("[EXCEPTION] [Req_GetObjectStorageDiskAlloc] _SystemInfo::GetLocalDiskInfo", new object[] { }));
+                        NVRUtil.OutputDebugString(2, this, Utility.NiwFormat("[EXCEPTION] [Req_GetObjectStorageDiskAlloc] _SystemInfo::GetLocalDiskInfo"));
                         ReqObj.m_nResCode = RES_CODE.RES_STRG_MGMT_ERROR;
                         this.m_DiskAllocManualResetEvent.Set();
                         return OnResponseEx(ReqObj);
@@ -402,9 +400,9 @@ namespace DllStrgSystemMan
                 }
                 else
                 {
-                    NVRUtil.OutputDebugString(Utility.NiwFormat("[ERROR] [Req_GetObjectStorageDiskAlloc] storage_local==null", new object[] { }));
+                    NVRUtil.OutputDebugString(Utility.NiwFormat("[ERROR] [Req_GetObjectStorageDiskAlloc] storage_local==null"));
                 }
-                NVRUtil.OutputDebugString(Utility.NiwFormat("[JDX] [Req_GetObjectStorageDiskAlloc] RECORD_MAN", new object[] { }));
+                NVRUtil.OutputDebugString(Utility.NiwFormat("[JDX] [Req_GetObjectStorageDiskAlloc] RECORD_MAN"));
                 // When the local storage unit is missing, the request is still forwarded, but no
                 // disk list is filled.
                 return RequestEx(ReqObj, MAN_TYPE.MAN_RECORD);
@@ -519,7 +517,6 @@ namespace DllStrgSystemMan
             {
                 RequestObj RestartReq = new RequestObj();
                 StorageServer retStrgSrvr = (StorageServer)ReqObj.m_lstData[0];
-                StorageServer ProvidedStrgSrvr = (StorageServer)m_ObjCenter.GetUnitWithUID(DEF_NETWORK.LOCAL_STORAGE_UID);
                 // The stored unit is replaced before the restart so the restart reads the new
                 // network settings.
                 m_ObjCenter.UpdateObject(retStrgSrvr);
@@ -598,7 +595,7 @@ namespace DllStrgSystemMan
 
             SystemTimeServer info = (SystemTimeServer)ReqObj.m_lstData[0];
 
-            if (((SystemTimeServer)info).GetType() != typeof(SystemTimeServer))
+            if (info.GetType() != typeof(SystemTimeServer))
             {
                 ReqObj.m_nResCode = RES_CODE.RES_REQ_INVALID;
                 return OnResponseEx(ReqObj);
@@ -643,14 +640,14 @@ namespace DllStrgSystemMan
             // at least one NIC in m_NetworkInfo.
             if (tmpStg.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress != "00:00:00:00:00:00")
             {
-                info.m_strMACAddress = Utility.NiwFormat(tmpStg.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress, new object[] { });
+                info.m_strMACAddress = Utility.NiwFormat(tmpStg.m_NetworkInfo.m_lstNicInfo[0].m_strMACAddress);
                 RegURL = new DDNSRegisterURL(info, tmpStg.m_NetworkInfo.m_lstNicInfo[0].m_strIPAddress);
             }
             else
             {
                 if (tmpStg.m_SystemCfg.m_lstNicInfo.Count > 0)
                 {
-                    info.m_strMACAddress = Utility.NiwFormat(tmpStg.m_SystemCfg.m_lstNicInfo[0].m_strMACAddress, new object[] { });
+                    info.m_strMACAddress = Utility.NiwFormat(tmpStg.m_SystemCfg.m_lstNicInfo[0].m_strMACAddress);
                 }
 
                 RegURL = new DDNSRegisterURL(info, null);
@@ -695,7 +692,7 @@ namespace DllStrgSystemMan
                 // Any non-zero query result is treated as a duplicate.
                 if (nRes != 0)
                 {
-                    ReqObj.m_nResCode = (RES_CODE)RES_CODE.RES_CODE_BOOKMARK_DUP;
+                    ReqObj.m_nResCode = RES_CODE.RES_CODE_BOOKMARK_DUP;
                     return OnResponseEx(ReqObj);
                 }
 

@@ -42,7 +42,7 @@ namespace DllStrgSystemMan
         {
             RequestObj reqObj = new RequestObj();
             reqObj.m_nCommand = REQ_TYPE.REQ_ACK_TIMESYNC;
-            reqObj.m_lstData.Add((BaseObj)camera);
+            reqObj.m_lstData.Add(camera);
             reqObj.m_nSeqID = GetNextSeqID();
             return RequestEx(reqObj, MAN_TYPE.MAN_TYPE_MEDIA);
         }

@@ -30,15 +30,12 @@ namespace DllStrgSystemMan
         /// </summary>
         public void ProcSnmpDefault()
         {
-            bool bTureVal = true;
             SnmpData CamSnmp = null;
             SnmpMan SnmpMgr = null;
             List<Unit> lstDev = null;
             List<Unit> lstCh = null;
-            Device dev = null;
             SnmpDeviceInfo info = null;
             DeviceSnmpInfo snmp = null;
-            Unit unit = null;
             SnmpData snmp_temp = null;
 
             while (m_bSnmpThread)
@@ -50,7 +47,7 @@ namespace DllStrgSystemMan
                     double nCpuUsage = 0, nBpsUsage = 0, nMemoryUsage = 0;
                     // Local storage usage is stored under LOCAL_STORAGE_UID only when the read
                     // succeeds, so on failure the previous figures stay in place.
-                    if (Utility.getUsageData(ref nMemoryUsage, ref nBpsUsage, ref nCpuUsage, ref nTotalSpace, ref nFreeSpace) == bTureVal)
+                    if (Utility.getUsageData(ref nMemoryUsage, ref nBpsUsage, ref nCpuUsage, ref nTotalSpace, ref nFreeSpace))
                     {
                         snmp_temp = new SnmpData();
                         snmp_temp.m_nMemory = nMemoryUsage;
@@ -70,10 +67,8 @@ namespace DllStrgSystemMan
 
                     lstDev = m_ObjCenter.GetUnits(typeof(Device));
 
-                    foreach (Device d in lstDev)
+                    foreach (Device dev in lstDev)
                     {
-                        dev = (Device)d;
-
                         info = m_SnmpDeviceInfoCenter.GetDeviceInfo(dev.m_nUID);
                         if (info == null)
                         {
@@ -121,9 +116,8 @@ namespace DllStrgSystemMan
 
                             // Channel Unit Init
                             lstCh = m_ObjCenter.GetUnitsWithParentUID(dev.m_nUID);
-                            foreach (Unit u in lstCh)
+                            foreach (Unit unit in lstCh)
                             {
-                                unit = u;
                                 // Only exact Camera instances get SNMP data; subclasses fail this
                                 // type comparison.
                                 if (typeof(Camera) == unit.GetType())
@@ -190,7 +184,6 @@ namespace DllStrgSystemMan
             SnmpDeviceInfo info = null;
             DeviceSnmpInfo snmp = null;
             List<Unit> lstCh = null;
-            Unit unit = null;
             int nSleepTime = 60000;
             LinkedListNode<Device> node = null;
             while (m_bSnmpThread)
@@ -258,9 +251,8 @@ namespace DllStrgSystemMan
 
                     // Channel Unit Init
                     lstCh = m_ObjCenter.GetUnitsWithParentUID(dev.m_nUID);
-                    foreach (Unit u in lstCh)
+                    foreach (Unit unit in lstCh)
                     {
-                        unit = u;
                         if (typeof(Camera) == unit.GetType())
                         {
                             snmp_temp = new SnmpData();
@@ -318,9 +310,8 @@ namespace DllStrgSystemMan
         {
             m_lstVideoListRequest = new List<VideoListTimeInfo>();
             m_bVideoInfoThread = true;
-            Thread t = new Thread(new System.Threading.ThreadStart(ProcVideoList));
-            m_VideoListThread = t;
-            t.Start();
+            m_VideoListThread = new Thread(new System.Threading.ThreadStart(ProcVideoList));
+            m_VideoListThread.Start();
             return 1;
         }
         public int StopVideoListThread()
@@ -347,9 +338,7 @@ namespace DllStrgSystemMan
         /// </summary>
         public void ProcVideoList()
         {
-            VideoListTimeInfo timeinfo = null;
             List<VideoListTimeInfo> lstTemp = null;
-            object[] args;
 
             while (m_bVideoInfoThread)
             {
@@ -376,24 +365,21 @@ namespace DllStrgSystemMan
 
                         if (lstTemp.Count > 0)
                         {
-                            foreach (VideoListTimeInfo temptimeinfo in lstTemp)
+                            foreach (VideoListTimeInfo timeinfo in lstTemp)
                             {
-                                timeinfo = temptimeinfo;
                                 // Request objects get a timeout response code and a sync reply;
                                 // event objects are re-raised with no target list instead, so both
                                 // kinds of caller are released.
                                 if (timeinfo.m_nObjType == BASE_OBJ_TYPE.REQUEST_OBJ)
                                 {
-                                    args = new object[] { timeinfo.m_ReqObj.m_nSeqID };
-                                    NVRUtil.OutputDebugString(3, this, Utility.NiwFormat("[StrgSystemMan - GetVideoList] 0) Fail to get all video info of camera   seq[{0}]", args));
+                                    NVRUtil.OutputDebugString(3, this, Utility.NiwFormat("[StrgSystemMan - GetVideoList] 0) Fail to get all video info of camera   seq[{0}]", timeinfo.m_ReqObj.m_nSeqID));
                                     timeinfo.m_ReqObj.m_bSyncResponse = true;
                                     timeinfo.m_ReqObj.m_nResCode = RES_CODE.VIDEO_FILES_PROCESS_TIMEOUT;
                                     OnResponse(timeinfo.m_ReqObj);
                                 }
                                 else
                                 {
-                                    args = new object[] { timeinfo.m_EvtObj.m_nUID };
-                                    NVRUtil.OutputDebugString(3, this, Utility.NiwFormat("[StrgSystemMan - GetVideoList] 0) Fail to get all video info of camera   seq[{0}]", args));
+                                    NVRUtil.OutputDebugString(3, this, Utility.NiwFormat("[StrgSystemMan - GetVideoList] 0) Fail to get all video info of camera   seq[{0}]", timeinfo.m_EvtObj.m_nUID));
                                     OnEventEx(timeinfo.m_EvtObj, null);
                                 }
                                 m_lstVideoListRequest.Remove(timeinfo);
@@ -661,7 +647,6 @@ namespace DllStrgSystemMan
 			// Expects a StorageServer in the first data slot; the updated object is applied before
 			// the restart so the restart sees it.
 			StorageServer su = (StorageServer)ReqObj.m_lstData[0];
-            StorageServer org = (StorageServer)m_ObjCenter.GetUnitWithUID(DEF_NETWORK.LOCAL_STORAGE_UID);
 
 			m_ObjCenter.UpdateObject(su);
 

@@ -253,13 +253,11 @@ class _DBHandler
 
         if (retVal == 0)
         {
-            object[] parameters = new object[] { };
-            CommonLib.Control.NVRUtil.OutputDebugString(1, "CompactDB", string.Format("#### Strg - Compact DB Success!! ", parameters));
+            CommonLib.Control.NVRUtil.OutputDebugString(1, "CompactDB", "#### Strg - Compact DB Success!! ");
         }
         else
         {
-            object[] parameters = new object[] { };
-            CommonLib.Control.NVRUtil.OutputDebugString(1, "CompactDB", string.Format("#### Strg - Compact DB Failed!! ", parameters));
+            CommonLib.Control.NVRUtil.OutputDebugString(1, "CompactDB", "#### Strg - Compact DB Failed!! ");
         }
 
         return retVal;
