@@ -1019,11 +1019,11 @@ namespace DllStrgSystemMan
         #region IDisposable 멤버
 
         /// <summary>
-        /// Only managed cleanup exists. With b false, nothing is done.
+        /// Only managed cleanup exists. With disposing false, nothing is done.
         /// </summary>
-        protected virtual void Dispose(bool b)
+        protected virtual void Dispose(bool disposing)
         {
-            if (b)
+            if (disposing)
                 DisposeManaged();
         }
 

@@ -39,11 +39,11 @@ internal class ObjectCenter : IDisposable
         // Eight alarm slots are assumed on both the old and the new camera status.
         uint[] Alarm = null;
 
-        ObjectStatus objectStatus2 = null;
+        ObjectStatus oldStatus = null;
         {
             lock (this.m_lstUnit)
             {
-                bool flag = false;
+                bool bRestoreTimes = false;
                 uint MotionTime = 0;
                 uint AudioTime = 0;
                 uint VideoLossTime = 0;
@@ -57,22 +57,22 @@ internal class ObjectCenter : IDisposable
                     if (Obj.GetType() == typeof(Camera))
                     {
                         uint nUID = Obj.m_nUID;
-                        objectStatus2 = this.m_CamStatusCenter.GetStatus(nUID);
-                        if (objectStatus2 != null)
+                        oldStatus = this.m_CamStatusCenter.GetStatus(nUID);
+                        if (oldStatus != null)
                         {
-                            MotionTime = objectStatus2.m_nMotionEventTime;
-                            AudioTime = objectStatus2.m_nAudioDetectionTime;
-                            VideoLossTime = objectStatus2.m_nVideoLossEventTime;
+                            MotionTime = oldStatus.m_nMotionEventTime;
+                            AudioTime = oldStatus.m_nAudioDetectionTime;
+                            VideoLossTime = oldStatus.m_nVideoLossEventTime;
                             Alarm = new uint[] { 0, 0, 0, 0, 0, 0, 0, 0 };
                             for (int i = 0; i < Alarm.Length; i++)
                             {
-                                Alarm[i] = objectStatus2.m_arAlarmEventTime[i];
+                                Alarm[i] = oldStatus.m_arAlarmEventTime[i];
                             }
 
-                            IVTime = objectStatus2.m_nIVEventTime;
-                            FaceTime = objectStatus2.m_nFaceDetectionOccurEventTime;
-                            DefocusdTime = objectStatus2.m_nDefocusedEventTime;
-                            flag = true;
+                            IVTime = oldStatus.m_nIVEventTime;
+                            FaceTime = oldStatus.m_nFaceDetectionOccurEventTime;
+                            DefocusdTime = oldStatus.m_nDefocusedEventTime;
+                            bRestoreTimes = true;
                         }
                     }
 
@@ -164,7 +164,7 @@ internal class ObjectCenter : IDisposable
                             objectStatus = new ObjectStatus();
                             objectStatus.m_nUID = ((Camera)Obj).m_nUID;
                             objectStatus.m_nEventDuration = (uint)((Camera)Obj).m_nEventDuration;
-                            if (flag)
+                            if (bRestoreTimes)
                             {
                                 objectStatus.m_nMotionEventTime = MotionTime;
                                 objectStatus.m_nAudioDetectionTime = AudioTime;
@@ -238,18 +238,18 @@ internal class ObjectCenter : IDisposable
             // The lock is taken per unit, so other threads can interleave between removals.
             lock (this.m_lstUnit)
             {
-                foreach (Unit unit2 in this.m_lstUnit)
+                foreach (Unit existing in this.m_lstUnit)
                 {
-                    if (unit2.m_nUID == nUID)
+                    if (existing.m_nUID == nUID)
                     {
-                        this.m_lstUnit.Remove(unit2);
-                        if (unit2.GetType() == typeof(StorageServer))
+                        this.m_lstUnit.Remove(existing);
+                        if (existing.GetType() == typeof(StorageServer))
                         {
-                            _DBHandler.DeleteStorageServer((StorageServer)unit2);
+                            _DBHandler.DeleteStorageServer((StorageServer)existing);
                             break;
                         }
 
-                        if (unit2.GetType() != typeof(Camera))
+                        if (existing.GetType() != typeof(Camera))
                         {
                             break;
                         }
@@ -401,11 +401,11 @@ internal class ObjectCenter : IDisposable
             var bookmark = (Bookmark)ReqObj.m_lstData[0];
             if (ReqObj.m_lstData != null && bookmark != null)
             {
-                foreach (Bookmark bookmark2 in this.m_lstBookmark)
+                foreach (Bookmark cached in this.m_lstBookmark)
                 {
-                    if (bookmark2.m_strCameraOID == bookmark.m_strCameraOID
-                        && bookmark2.m_nStartTime == bookmark.m_nStartTime
-                        && bookmark2.m_nOverlapTrackID == bookmark.m_nOverlapTrackID)
+                    if (cached.m_strCameraOID == bookmark.m_strCameraOID
+                        && cached.m_nStartTime == bookmark.m_nStartTime
+                        && cached.m_nOverlapTrackID == bookmark.m_nOverlapTrackID)
                     {
                         retVal = -1;
 
@@ -431,26 +431,26 @@ internal class ObjectCenter : IDisposable
         var retVal = -1;
         lock (this.m_lstBookmark)
         {
-            Bookmark bookmark;
+            Bookmark oldest;
             // At the cap of 512, the oldest unlocked bookmark is deleted. The request is reused
             // for the delete and then restored to the original bookmark with the insert command.
             // If every bookmark is locked or the delete fails, the count stays at 512 and nothing
             // is inserted.
             if (this.m_lstBookmark.Count >= 512)
             {
-                var bookmark2 = (Bookmark)ReqObj.m_lstData[0];
-                bookmark = this.GetDeleteBookmarkItem();
-                if (bookmark != null)
+                var newBookmark = (Bookmark)ReqObj.m_lstData[0];
+                oldest = this.GetDeleteBookmarkItem();
+                if (oldest != null)
                 {
-                    ReqObj.m_lstData[0] = bookmark;
+                    ReqObj.m_lstData[0] = oldest;
                     ReqObj.m_nCommand = REQ_TYPE.REQ_DB_DELETE_BOOKMARK;
                     if (_DBHandler.DeleteBookmark(ReqObj) == 0)
                     {
-                        foreach (Bookmark bookmark3 in this.m_lstBookmark)
+                        foreach (Bookmark cached in this.m_lstBookmark)
                         {
-                            if (bookmark3.m_nUID == bookmark.m_nUID)
+                            if (cached.m_nUID == oldest.m_nUID)
                             {
-                                this.m_lstBookmark.Remove(bookmark3);
+                                this.m_lstBookmark.Remove(cached);
 
                                 break;
                             }
@@ -458,7 +458,7 @@ internal class ObjectCenter : IDisposable
                     }
                 }
 
-                ReqObj.m_lstData[0] = bookmark2;
+                ReqObj.m_lstData[0] = newBookmark;
                 ReqObj.m_nCommand = REQ_TYPE.REQ_DB_INSERT_BOOKMARK;
             }
 
@@ -491,11 +491,11 @@ internal class ObjectCenter : IDisposable
                 Bookmark bookmark = (Bookmark)ReqObj.m_lstData[0];
                 if (ReqObj.m_lstData != null && bookmark != null)
                 {
-                    foreach (Bookmark bookmark2 in this.m_lstBookmark)
+                    foreach (Bookmark cached in this.m_lstBookmark)
                     {
-                        if (bookmark2.m_nUID == bookmark.m_nUID)
+                        if (cached.m_nUID == bookmark.m_nUID)
                         {
-                            this.m_lstBookmark.Remove(bookmark2);
+                            this.m_lstBookmark.Remove(cached);
                             retVal = 0;
 
                             break;
@@ -528,11 +528,11 @@ internal class ObjectCenter : IDisposable
                 Bookmark bookmark = (Bookmark)ReqObj.m_lstData[0];
                 if (ReqObj.m_lstData != null && bookmark != null)
                 {
-                    foreach (Bookmark bookmark2 in this.m_lstBookmark)
+                    foreach (Bookmark cached in this.m_lstBookmark)
                     {
-                        if (bookmark2.m_nUID == bookmark.m_nUID)
+                        if (cached.m_nUID == bookmark.m_nUID)
                         {
-                            this.m_lstBookmark.Remove(bookmark2);
+                            this.m_lstBookmark.Remove(cached);
                             retVal = 0;
 
                             break;
@@ -563,8 +563,8 @@ internal class ObjectCenter : IDisposable
                         if (bookmark.m_strCameraOID == bookmarkQuery.m_strCameraOID
                             && bookmark.m_nOverlapTrackID == bookmarkQuery.m_nOverlapTrackID)
                         {
-                            var m_nStartTime = bookmark.m_nStartTime;
-                            if (m_nStartTime >= bookmarkQuery.m_nStartTime && m_nStartTime <= bookmarkQuery.m_nEndTime)
+                            var nStartTime = bookmark.m_nStartTime;
+                            if (nStartTime >= bookmarkQuery.m_nStartTime && nStartTime <= bookmarkQuery.m_nEndTime)
                             {
                                 list.Add(bookmark);
                             }
@@ -593,23 +593,23 @@ internal class ObjectCenter : IDisposable
     /// In-place selection sort by created date, oldest first. It is not stable. At 512 entries it
     /// makes 512*511/2 = 130,816 comparisons.
     /// </summary>
-    public void BookmarkDateSort(List<Bookmark> m_lstBookmark)
+    public void BookmarkDateSort(List<Bookmark> lstBookmark)
     {
         Bookmark item;
-        for (int i = 0; i < m_lstBookmark.Count; i++)
+        for (int i = 0; i < lstBookmark.Count; i++)
         {
-            var num = i;
-            for (int j = i + 1; j < m_lstBookmark.Count; j++)
+            var nOldest = i;
+            for (int j = i + 1; j < lstBookmark.Count; j++)
             {
-                if (m_lstBookmark[j].m_nCreatedDate < m_lstBookmark[num].m_nCreatedDate)
+                if (lstBookmark[j].m_nCreatedDate < lstBookmark[nOldest].m_nCreatedDate)
                 {
-                    num = j;
+                    nOldest = j;
                 }
             }
 
-            item = m_lstBookmark[num];
-            m_lstBookmark[num] = m_lstBookmark[i];
-            m_lstBookmark[i] = item;
+            item = lstBookmark[nOldest];
+            lstBookmark[nOldest] = lstBookmark[i];
+            lstBookmark[i] = item;
         }
     }
 
@@ -662,19 +662,19 @@ internal class ObjectCenter : IDisposable
                 List<BaseObj> lstData = ReqObj.m_lstData;
                 if (lstData != null)
                 {
-                    Bookmark bookmark = (Bookmark)lstData[0];
-                    var bookmark2 = (Bookmark)ReqObj.m_lstData[1];
-                    var m_strCameraOID = bookmark.m_strCameraOID;
-                    var m_strCameraOID2 = bookmark2.m_strCameraOID;
-                    foreach (Bookmark bookmark3 in this.m_lstBookmark)
+                    Bookmark oldBookmark = (Bookmark)lstData[0];
+                    var newBookmark = (Bookmark)ReqObj.m_lstData[1];
+                    var strOldCameraOID = oldBookmark.m_strCameraOID;
+                    var strNewCameraOID = newBookmark.m_strCameraOID;
+                    foreach (Bookmark cached in this.m_lstBookmark)
                     {
-                        if (bookmark3.m_strCameraOID == m_strCameraOID)
+                        if (cached.m_strCameraOID == strOldCameraOID)
                         {
-                            bookmark3.m_strCameraOID = m_strCameraOID2;
-                            bookmark3.m_nCameraUID = bookmark2.m_nCameraUID;
-                            if (bookmark3.m_nLockingFlag > 0)
+                            cached.m_strCameraOID = strNewCameraOID;
+                            cached.m_nCameraUID = newBookmark.m_nCameraUID;
+                            if (cached.m_nLockingFlag > 0)
                             {
-                                list.Add(bookmark3);
+                                list.Add(cached);
                             }
                         }
                     }
@@ -695,11 +695,11 @@ internal class ObjectCenter : IDisposable
         lock (this.m_lstBookmark)
         {
             this.BookmarkDateSort(this.m_lstBookmark);
-            foreach (Bookmark bookmark2 in this.m_lstBookmark)
+            foreach (Bookmark cached in this.m_lstBookmark)
             {
-                if (bookmark2.m_nLockingFlag == 0)
+                if (cached.m_nLockingFlag == 0)
                 {
-                    bookmark = bookmark2;
+                    bookmark = cached;
 
                     break;
                 }

@@ -43,35 +43,35 @@ namespace DllStrgSystemMan
 		/// only when both units are cameras. The method always returns 0, whether or not anything
 		/// is applied.
 		/// </summary>
-		protected int Req_UpdateBookmarkCameraOID(CommonLib.RequestObj ResObj)
+		protected int Req_UpdateBookmarkCameraOID(CommonLib.RequestObj ReqObj)
 		{
-			if (ResObj != null)
+			if (ReqObj != null)
 			{
-				CommonLib.Units.Unit unit = (CommonLib.Units.Unit)ResObj.m_lstData[0];
-				CommonLib.Units.Unit unit2 = (CommonLib.Units.Unit)ResObj.m_lstData[1];
+				CommonLib.Units.Unit oldUnit = (CommonLib.Units.Unit)ReqObj.m_lstData[0];
+				CommonLib.Units.Unit newUnit = (CommonLib.Units.Unit)ReqObj.m_lstData[1];
 				// The new request is built before the type check, so an unmatched pair creates it
 				// and drops it.
 				CommonLib.RequestObj requestObj = new CommonLib.RequestObj();
-				if (unit != null && unit.m_nType == CommonLib.UNIT_TYPE.CAMERA && unit2 != null && unit2.m_nType == CommonLib.UNIT_TYPE.CAMERA)
+				if (oldUnit != null && oldUnit.m_nType == CommonLib.UNIT_TYPE.CAMERA && newUnit != null && newUnit.m_nType == CommonLib.UNIT_TYPE.CAMERA)
 				{
 					requestObj.m_lstData.Clear();
-					CommonLib.Units.Bookmark bookmark = new CommonLib.Units.Bookmark();
-					CommonLib.Units.Camera camera = (CommonLib.Units.Camera)unit;
-					if (camera != null)
+					CommonLib.Units.Bookmark oldBookmark = new CommonLib.Units.Bookmark();
+					CommonLib.Units.Camera oldCamera = (CommonLib.Units.Camera)oldUnit;
+					if (oldCamera != null)
 					{
-						bookmark.m_nCameraUID = camera.m_nUID;
-						CommonLib.Control.NVRUtil.ConvertbyteOIDTostrOID(ref bookmark.m_strCameraOID, camera.m_byteOID);
+						oldBookmark.m_nCameraUID = oldCamera.m_nUID;
+						CommonLib.Control.NVRUtil.ConvertbyteOIDTostrOID(ref oldBookmark.m_strCameraOID, oldCamera.m_byteOID);
 						// The order matters: the first camera's bookmark goes in at index 0 and
 						// the second's follows, matching the order of the incoming units.
-						requestObj.m_lstData.Add(bookmark);
+						requestObj.m_lstData.Add(oldBookmark);
 					}
-					CommonLib.Units.Bookmark bookmark2 = new CommonLib.Units.Bookmark();
-					CommonLib.Units.Camera camera2 = (CommonLib.Units.Camera)unit2;
-					if (camera2 != null)
+					CommonLib.Units.Bookmark newBookmark = new CommonLib.Units.Bookmark();
+					CommonLib.Units.Camera newCamera = (CommonLib.Units.Camera)newUnit;
+					if (newCamera != null)
 					{
-						bookmark2.m_nCameraUID = camera2.m_nUID;
-						CommonLib.Control.NVRUtil.ConvertbyteOIDTostrOID(ref bookmark2.m_strCameraOID, camera2.m_byteOID);
-						requestObj.m_lstData.Add(bookmark2);
+						newBookmark.m_nCameraUID = newCamera.m_nUID;
+						CommonLib.Control.NVRUtil.ConvertbyteOIDTostrOID(ref newBookmark.m_strCameraOID, newCamera.m_byteOID);
+						requestObj.m_lstData.Add(newBookmark);
 					}
 					this.m_ObjCenter.UpdateBookmarkCameraOID(requestObj);
 				}
@@ -215,30 +215,30 @@ namespace DllStrgSystemMan
 				ReqObj.m_nResCode = CommonLib.RES_CODE.INVALID_PARAM;
 				return base.OnResponseEx(ReqObj);
 			}
-			foreach (CommonLib.Units.StorageServer current in this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)))
+			foreach (CommonLib.Units.StorageServer storage in this.m_ObjCenter.GetUnits(typeof(CommonLib.Units.StorageServer)))
 			{
-				bool flag = false;
-				if (current.m_nUID == ReqObj.m_nStorageUID)
+				bool bReplaced = false;
+				if (storage.m_nUID == ReqObj.m_nStorageUID)
 				{
 					foreach (CommonLib.Control.DiskInfo diskInfo in ReqObj.m_lstData)
 					{
-						for (int i = 0; i < current.m_lstDiskInfo.Count; i++)
+						for (int i = 0; i < storage.m_lstDiskInfo.Count; i++)
 						{
-							if (current.m_lstDiskInfo[i].m_strName == diskInfo.m_strName)
+							if (storage.m_lstDiskInfo[i].m_strName == diskInfo.m_strName)
 							{
 								// Removing and then inserting at the same index keeps the list's
 								// order.
-								current.m_lstDiskInfo.RemoveAt(i);
-								current.m_lstDiskInfo.Insert(i, diskInfo);
-								flag = true;
+								storage.m_lstDiskInfo.RemoveAt(i);
+								storage.m_lstDiskInfo.Insert(i, diskInfo);
+								bReplaced = true;
 								break;
 							}
 						}
 					}
 					// The object center is updated only when at least one disk was replaced.
-					if (flag)
+					if (bReplaced)
 					{
-						this.m_ObjCenter.UpdateObject(current);
+						this.m_ObjCenter.UpdateObject(storage);
 					}
 				}
 			}
@@ -301,20 +301,20 @@ namespace DllStrgSystemMan
 				return base.OnResponseEx(ReqObj);
 			}
 			CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)ReqObj.m_lstData[0];
-			CommonLib.Units.StorageServer storageServer2 = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
+			CommonLib.Units.StorageServer localStorage = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
 			CommonLib.Control.NetworkInfo networkInfo = storageServer.m_NetworkInfo;
-			CommonLib.Control.NetworkInfo networkInfo2 = storageServer2.m_NetworkInfo;
-			bool flag = false;
+			CommonLib.Control.NetworkInfo localNetworkInfo = localStorage.m_NetworkInfo;
+			bool bRestart = false;
 			// This comparison indexes NIC 0 and NIC 1 on both sides, so each network info needs at
 			// least two NIC entries.
-			if (networkInfo2.m_nNicUseCount != networkInfo.m_nNicUseCount || networkInfo2.m_nStorageRemotePort != networkInfo.m_nStorageRemotePort || networkInfo2.m_lstNicInfo[0].m_strMACAddress != networkInfo.m_lstNicInfo[0].m_strMACAddress || networkInfo2.m_lstNicInfo[1].m_strMACAddress != networkInfo.m_lstNicInfo[1].m_strMACAddress || networkInfo2.m_lstNicInfo[0].m_strIPAddress != networkInfo.m_lstNicInfo[0].m_strIPAddress || networkInfo2.m_lstNicInfo[1].m_strIPAddress != networkInfo.m_lstNicInfo[1].m_strIPAddress)
+			if (localNetworkInfo.m_nNicUseCount != networkInfo.m_nNicUseCount || localNetworkInfo.m_nStorageRemotePort != networkInfo.m_nStorageRemotePort || localNetworkInfo.m_lstNicInfo[0].m_strMACAddress != networkInfo.m_lstNicInfo[0].m_strMACAddress || localNetworkInfo.m_lstNicInfo[1].m_strMACAddress != networkInfo.m_lstNicInfo[1].m_strMACAddress || localNetworkInfo.m_lstNicInfo[0].m_strIPAddress != networkInfo.m_lstNicInfo[0].m_strIPAddress || localNetworkInfo.m_lstNicInfo[1].m_strIPAddress != networkInfo.m_lstNicInfo[1].m_strIPAddress)
 			{
-				flag = true;
+				bRestart = true;
 			}
 			// The new settings are stored before the restart, so the restart and the client event
 			// both see the updated object.
 			this.m_ObjCenter.UpdateObject(storageServer);
-			if (flag)
+			if (bRestart)
 			{
 				CommonLib.RequestObj requestObj = new CommonLib.RequestObj();
 				requestObj.m_nCommand = CommonLib.REQ_TYPE.SERVICE_RESTART;
@@ -409,14 +409,14 @@ namespace DllStrgSystemMan
 			{
 				// Registration uses a temporary registrar. The long-lived one then takes the same
 				// info, and the NIC 0 IP only when a real MAC is present.
-				DDNSRegisterURL dDNSRegisterURL = new DDNSRegisterURL(dDNSInfo, storageServer.m_NetworkInfo.m_lstNicInfo[0].m_strIPAddress);
-				ReqObj.m_nResCode = (CommonLib.RES_CODE)dDNSRegisterURL.RegisterURL();
+				DDNSRegisterURL RegURL = new DDNSRegisterURL(dDNSInfo, storageServer.m_NetworkInfo.m_lstNicInfo[0].m_strIPAddress);
+				ReqObj.m_nResCode = (CommonLib.RES_CODE)RegURL.RegisterURL();
 				this.m_DDNSRegURL.SetDDNSInfo(dDNSInfo, storageServer.m_NetworkInfo.m_lstNicInfo[0].m_strIPAddress);
 			}
 			else
 			{
-				DDNSRegisterURL dDNSRegisterURL = new DDNSRegisterURL(dDNSInfo, null);
-				ReqObj.m_nResCode = (CommonLib.RES_CODE)dDNSRegisterURL.RegisterURL();
+				DDNSRegisterURL RegURL = new DDNSRegisterURL(dDNSInfo, null);
+				ReqObj.m_nResCode = (CommonLib.RES_CODE)RegURL.RegisterURL();
 				this.m_DDNSRegURL.SetDDNSInfo(dDNSInfo, null);
 			}
 			return base.OnResponseEx(ReqObj);
@@ -429,12 +429,12 @@ namespace DllStrgSystemMan
 				return base.OnResponseEx(ReqObj);
 			}
 			CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)ReqObj.m_lstData[0];
-			CommonLib.Units.StorageServer storageServer2 = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
+			CommonLib.Units.StorageServer localStorage = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
 			// The request replaces both the local server's record info and its whole disk list.
-			storageServer2.m_RecordInfo = storageServer.m_RecordInfo;
-			storageServer2.m_lstDiskInfo.Clear();
-			storageServer2.m_lstDiskInfo.AddRange(storageServer.m_lstDiskInfo);
-			this.m_ObjCenter.UpdateObject(storageServer2);
+			localStorage.m_RecordInfo = storageServer.m_RecordInfo;
+			localStorage.m_lstDiskInfo.Clear();
+			localStorage.m_lstDiskInfo.AddRange(storageServer.m_lstDiskInfo);
+			this.m_ObjCenter.UpdateObject(localStorage);
 			return RequestEx(ReqObj, CommonLib.MAN_TYPE.STORAGE);
 		}
 		/// <summary>
@@ -445,69 +445,69 @@ namespace DllStrgSystemMan
 		/// </summary>
 		protected int Req2_CameraActivate(CommonLib.RequestObj ReqObj)
 		{
-			foreach (CommonLib.Units.Unit current in ReqObj.m_lstData)
+			foreach (CommonLib.Units.Unit unit in ReqObj.m_lstData)
 			{
-				if (current.GetType() == typeof(CommonLib.Units.Camera))
+				if (unit.GetType() == typeof(CommonLib.Units.Camera))
 				{
-					this.m_ObjCenter.UpdateObject(current);
-					if ((current as CommonLib.Units.Camera).m_bActivated == 0u)
+					this.m_ObjCenter.UpdateObject(unit);
+					if ((unit as CommonLib.Units.Camera).m_bActivated == 0u)
 					{
-						uint nAgentUID;
-						if ((current as CommonLib.Units.Camera).m_LiveVideoSource != CommonLib.VIDEO_SOURCE.SELF)
+						uint nLiveUID;
+						if ((unit as CommonLib.Units.Camera).m_LiveVideoSource != CommonLib.VIDEO_SOURCE.SELF)
 						{
-							nAgentUID = (current as CommonLib.Units.Camera).m_nLiveVideoSourceUID;
+							nLiveUID = (unit as CommonLib.Units.Camera).m_nLiveVideoSourceUID;
 						}
 						else
 						{
-							nAgentUID = (current as CommonLib.Units.Camera).m_nUID;
+							nLiveUID = (unit as CommonLib.Units.Camera).m_nUID;
 						}
-						MediaAgent mediaAgentWithVideoUID = this.m_MedProvider.GetMediaAgentWithVideoUID(nAgentUID, CommonLib.STREAM_TYPE.LIVE);
-						if (mediaAgentWithVideoUID != null)
+						MediaAgent liveAgent = this.m_MedProvider.GetMediaAgentWithVideoUID(nLiveUID, CommonLib.STREAM_TYPE.LIVE);
+						if (liveAgent != null)
 						{
-							this.m_MedProvider.DeleteMediaAgent(mediaAgentWithVideoUID.m_nAgentMID, true);
+							this.m_MedProvider.DeleteMediaAgent(liveAgent.m_nAgentMID, true);
 						}
-						uint nAgentUID2;
-						if ((current as CommonLib.Units.Camera).m_LiveVideoSource2 != CommonLib.VIDEO_SOURCE.SELF)
+						uint nLive2UID;
+						if ((unit as CommonLib.Units.Camera).m_LiveVideoSource2 != CommonLib.VIDEO_SOURCE.SELF)
 						{
-							nAgentUID2 = (current as CommonLib.Units.Camera).m_nLiveVideoSource2UID;
-						}
-						else
-						{
-							nAgentUID2 = (current as CommonLib.Units.Camera).m_nUID;
-						}
-						MediaAgent mediaAgentWithVideoUID2 = this.m_MedProvider.GetMediaAgentWithVideoUID(nAgentUID2, CommonLib.STREAM_TYPE.LIVE);
-						if (mediaAgentWithVideoUID2 != null)
-						{
-							this.m_MedProvider.DeleteMediaAgent(mediaAgentWithVideoUID2.m_nAgentMID, true);
-						}
-						uint nAgentUID3;
-						if ((current as CommonLib.Units.Camera).m_RecordVideoSource != CommonLib.VIDEO_SOURCE.SELF)
-						{
-							nAgentUID3 = (current as CommonLib.Units.Camera).m_nRecordVideoSourceUID;
+							nLive2UID = (unit as CommonLib.Units.Camera).m_nLiveVideoSource2UID;
 						}
 						else
 						{
-							nAgentUID3 = (current as CommonLib.Units.Camera).m_nUID;
+							nLive2UID = (unit as CommonLib.Units.Camera).m_nUID;
+						}
+						MediaAgent live2Agent = this.m_MedProvider.GetMediaAgentWithVideoUID(nLive2UID, CommonLib.STREAM_TYPE.LIVE);
+						if (live2Agent != null)
+						{
+							this.m_MedProvider.DeleteMediaAgent(live2Agent.m_nAgentMID, true);
+						}
+						uint nRecordUID;
+						if ((unit as CommonLib.Units.Camera).m_RecordVideoSource != CommonLib.VIDEO_SOURCE.SELF)
+						{
+							nRecordUID = (unit as CommonLib.Units.Camera).m_nRecordVideoSourceUID;
+						}
+						else
+						{
+							nRecordUID = (unit as CommonLib.Units.Camera).m_nUID;
 						}
 						// The record and mobile sources are also looked up as LIVE stream agents.
-						MediaAgent mediaAgentWithVideoUID3 = this.m_MedProvider.GetMediaAgentWithVideoUID(nAgentUID3, CommonLib.STREAM_TYPE.LIVE);
-						if (mediaAgentWithVideoUID3 != null)
+						MediaAgent recordAgent = this.m_MedProvider.GetMediaAgentWithVideoUID(nRecordUID, CommonLib.STREAM_TYPE.LIVE);
+						if (recordAgent != null)
 						{
-							this.m_MedProvider.DeleteMediaAgent(mediaAgentWithVideoUID3.m_nAgentMID, true);
+							this.m_MedProvider.DeleteMediaAgent(recordAgent.m_nAgentMID, true);
 						}
-						uint nAgentUID4;
-						if ((current as CommonLib.Units.Camera).m_MobileVideoSource != CommonLib.VIDEO_SOURCE.SELF)
+						uint nMobileUID;
+						if ((unit as CommonLib.Units.Camera).m_MobileVideoSource != CommonLib.VIDEO_SOURCE.SELF)
 						{
-							nAgentUID4 = (current as CommonLib.Units.Camera).m_nMobileVideoSourceUID;
+							nMobileUID = (unit as CommonLib.Units.Camera).m_nMobileVideoSourceUID;
 						}
 						else
 						{
-							nAgentUID4 = (current as CommonLib.Units.Camera).m_nUID;
+							nMobileUID = (unit as CommonLib.Units.Camera).m_nUID;
 						}
-						MediaAgent mediaAgentWithVideoUID4 = this.m_MedProvider.GetMediaAgentWithVideoUID(nAgentUID4, CommonLib.STREAM_TYPE.LIVE);
-						if (mediaAgentWithVideoUID4 != null)
+						MediaAgent mobileAgent = this.m_MedProvider.GetMediaAgentWithVideoUID(nMobileUID, CommonLib.STREAM_TYPE.LIVE);
+						if (mobileAgent != null)
 						{
-							this.m_MedProvider.DeleteMediaAgent(mediaAgentWithVideoUID4.m_nAgentMID, true);
+							this.m_MedProvider.DeleteMediaAgent(mobileAgent.m_nAgentMID, true);
 						}
 					}
 				}
@@ -524,20 +524,20 @@ namespace DllStrgSystemMan
 		{
 			if (ReqObj.m_lstData.Count != 0 && ReqObj.m_lstData[0].GetType() == typeof(CommonLib.Units.StorageServer))
 			{
-				CommonLib.Units.StorageServer storageServer = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
-				CommonLib.Units.StorageServer storageServer2 = (CommonLib.Units.StorageServer)ReqObj.m_lstData[0];
-				storageServer.m_SystemCfg.m_strWindowsID = storageServer2.m_SystemCfg.m_strWindowsID;
-				storageServer.m_SystemCfg.m_strWindowsPassword = storageServer2.m_SystemCfg.m_strWindowsPassword;
-				storageServer.m_SystemCfg.m_nEventDiscardDuration = storageServer2.m_SystemCfg.m_nEventDiscardDuration;
-				storageServer.m_RecordInfo.m_nFSEventDiscardDuration = storageServer2.m_RecordInfo.m_nFSEventDiscardDuration;
-				this.m_ObjCenter.UpdateObject(storageServer);
+				CommonLib.Units.StorageServer localStorage = (CommonLib.Units.StorageServer)this.m_ObjCenter.GetUnitWithUID(CommonLib.DEF_NETWORK.LOCAL_STORAGE_UID);
+				CommonLib.Units.StorageServer reqStorage = (CommonLib.Units.StorageServer)ReqObj.m_lstData[0];
+				localStorage.m_SystemCfg.m_strWindowsID = reqStorage.m_SystemCfg.m_strWindowsID;
+				localStorage.m_SystemCfg.m_strWindowsPassword = reqStorage.m_SystemCfg.m_strWindowsPassword;
+				localStorage.m_SystemCfg.m_nEventDiscardDuration = reqStorage.m_SystemCfg.m_nEventDiscardDuration;
+				localStorage.m_RecordInfo.m_nFSEventDiscardDuration = reqStorage.m_RecordInfo.m_nFSEventDiscardDuration;
+				this.m_ObjCenter.UpdateObject(localStorage);
 				CommonLib.RequestObj requestObj = new CommonLib.RequestObj();
 				requestObj.m_nCommand = CommonLib.REQ_TYPE.UPDATE;
 				requestObj.m_nSubCommand = CommonLib.SUB_REQ_TYPE.SYSTEM_SETTING;
 				requestObj.m_nSeqID = base.GetNextSeqID();
 				// A copy is sent, so later changes to the local server do not reach the queued
 				// request.
-				requestObj.m_lstData.Add(storageServer.Copy());
+				requestObj.m_lstData.Add(localStorage.Copy());
 				RequestEx(requestObj, CommonLib.MAN_TYPE.STORAGE);
 				base.OnResponseEx(ReqObj);
 			}
@@ -585,14 +585,14 @@ namespace DllStrgSystemMan
 		{
 			if (ReqObj.m_lstData.Count != 0 && ReqObj.m_lstData[0].GetType() == typeof(CommonLib.Units.Camera))
 			{
-				foreach (CommonLib.Units.Camera current in ReqObj.m_lstData)
+				foreach (CommonLib.Units.Camera reqCamera in ReqObj.m_lstData)
 				{
-					if (current != null)
+					if (reqCamera != null)
 					{
-						CommonLib.Units.Camera camera = (CommonLib.Units.Camera)this.m_ObjCenter.GetUnitWithUID(current.m_nUID);
+						CommonLib.Units.Camera camera = (CommonLib.Units.Camera)this.m_ObjCenter.GetUnitWithUID(reqCamera.m_nUID);
 						if (camera != null)
 						{
-							camera.m_bUseVA = current.m_bUseVA;
+							camera.m_bUseVA = reqCamera.m_bUseVA;
 							this.m_ObjCenter.UpdateObject(camera);
 						}
 					}

@@ -302,7 +302,7 @@ namespace DllStrgSystemMan
                     return OnResponseEx(ReqObj);
                 }
                 StorageServer storageServer = (StorageServer)ReqObj.m_lstData[0];
-                StorageServer storageServer2 = (StorageServer)this.m_ObjCenter.GetUnitWithUID(DEF_NETWORK.LOCAL_STORAGE_UID);
+                StorageServer localStorage = (StorageServer)this.m_ObjCenter.GetUnitWithUID(DEF_NETWORK.LOCAL_STORAGE_UID);
                 uint tickCount = Win32API.GetTickCount();
                 if (ReqObj.m_nParam == 55)
                 {
@@ -316,9 +316,9 @@ namespace DllStrgSystemMan
                 {
                     NVRUtil.OutputDebugString(Utility.NiwFormat("[Strg::Req_GetObjectStorageDiskAlloc] Request in Check_Second!!"));
                     storageServer.m_lstDiskInfo.Clear();
-                    foreach (DiskInfo current in this.m_StrgServerForDiskAllocInfo.m_lstDiskInfo)
+                    foreach (DiskInfo disk in this.m_StrgServerForDiskAllocInfo.m_lstDiskInfo)
                     {
-                        storageServer.m_lstDiskInfo.Add(current);
+                        storageServer.m_lstDiskInfo.Add(disk);
                     }
                     for (int i = 0; i < this.m_StrgServerForDiskAllocInfo.m_arrActivatedCamBitrate.Length; i++)
                     {
@@ -329,66 +329,66 @@ namespace DllStrgSystemMan
                     this.m_DiskAllocManualResetEvent.Set();
                     return OnResponseEx(ReqObj);
                 }
-                if (storageServer2 != null)
+                if (localStorage != null)
                 {
                     try
                     {
-                        List<DiskInfo> list = new List<DiskInfo>();
+                        List<DiskInfo> lstDiskInfo = new List<DiskInfo>();
                         // The previous disk list is copied before it is cleared so each freshly
                         // scanned disk can take over its old m_nDiskStatus by name.
-                        DiskInfo[] array = new DiskInfo[storageServer2.m_lstDiskInfo.Count];
-                        storageServer2.m_lstDiskInfo.CopyTo(array);
-                        _SystemInfo.GetLocalDiskInfo(ref list);
+                        DiskInfo[] arrOldDiskInfo = new DiskInfo[localStorage.m_lstDiskInfo.Count];
+                        localStorage.m_lstDiskInfo.CopyTo(arrOldDiskInfo);
+                        _SystemInfo.GetLocalDiskInfo(ref lstDiskInfo);
                         // Local disks come from the scan, but remote drives are not rediscovered
                         // and are carried over from the stored list.
-                        foreach (DiskInfo current2 in storageServer2.m_lstDiskInfo)
+                        foreach (DiskInfo disk in localStorage.m_lstDiskInfo)
                         {
-                            if (current2.m_nDriveType == DRIVE_TYPE.DRIVE_REMOTE)
+                            if (disk.m_nDriveType == DRIVE_TYPE.DRIVE_REMOTE)
                             {
-                                list.Add(current2);
+                                lstDiskInfo.Add(disk);
                             }
                         }
-                        storageServer2.m_lstDiskInfo.Clear();
+                        localStorage.m_lstDiskInfo.Clear();
                         storageServer.m_lstDiskInfo.Clear();
-                        foreach (DiskInfo current3 in list)
+                        foreach (DiskInfo disk in lstDiskInfo)
                         {
-                            bool flag = false;
+                            bool bMatched = false;
                             // Disks that are not FORMATTED are dropped from both lists, so a disk
                             // that was listed before and is now unformatted disappears from the
                             // reply.
-                            if (current3.m_nFormatStatus == FORMAT_STATUS.FORMATTED)
+                            if (disk.m_nFormatStatus == FORMAT_STATUS.FORMATTED)
                             {
-                                for (int j = 0; j < array.Length; j++)
+                                for (int j = 0; j < arrOldDiskInfo.Length; j++)
                                 {
-                                    DiskInfo diskInfo = array[j];
-                                    if (current3.m_strName == diskInfo.m_strName)
+                                    DiskInfo oldDisk = arrOldDiskInfo[j];
+                                    if (disk.m_strName == oldDisk.m_strName)
                                     {
-                                        current3.m_nDiskStatus = diskInfo.m_nDiskStatus;
-                                        storageServer2.m_lstDiskInfo.Add(current3);
-                                        storageServer.m_lstDiskInfo.Add(current3);
-                                        flag = true;
+                                        disk.m_nDiskStatus = oldDisk.m_nDiskStatus;
+                                        localStorage.m_lstDiskInfo.Add(disk);
+                                        storageServer.m_lstDiskInfo.Add(disk);
+                                        bMatched = true;
                                         NVRUtil.OutputDebugString(Utility.NiwFormat("[JDX] [Req_GetObject](Total : {0} Free : {1} Used : {2}  DiskStatus : {3}  StorageUid : {4}  strName : {5}",
-                                            current3.m_nTotalSpace,
-                                            current3.m_nFreeSpace,
-                                            current3.m_nUsedSpace,
-                                            current3.m_nDiskStatus,
-                                            current3.m_nStorageUID,
-                                            current3.m_strName));
+                                            disk.m_nTotalSpace,
+                                            disk.m_nFreeSpace,
+                                            disk.m_nUsedSpace,
+                                            disk.m_nDiskStatus,
+                                            disk.m_nStorageUID,
+                                            disk.m_strName));
                                         break;
                                     }
                                 }
                                 // A formatted disk with no earlier entry of the same name is still
                                 // added, keeping whatever status the scan gave it.
-                                if (!flag)
+                                if (!bMatched)
                                 {
-                                    storageServer2.m_lstDiskInfo.Add(current3);
-                                    storageServer.m_lstDiskInfo.Add(current3);
+                                    localStorage.m_lstDiskInfo.Add(disk);
+                                    storageServer.m_lstDiskInfo.Add(disk);
                                 }
                             }
                         }
                         // The local storage unit is written back before the request goes on to the
                         // record manager, so that manager sees the refreshed disk list.
-                        this.m_ObjCenter.UpdateObject(storageServer2);
+                        this.m_ObjCenter.UpdateObject(localStorage);
                     }
                     catch (Exception)
                     {
